@@ -303,6 +303,7 @@ namespace TownPortal
             int doorPrefab = StringExtensionMethods.GetStableHashCode("TownPortal_Door");
             int gatePrefab = StringExtensionMethods.GetStableHashCode("TownPortal_ReturnGate");
             List<ZDOID> matches = new List<ZDOID>();
+            FullScans++;
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)
             {
                 ZDO zdo = entry.Value;
@@ -329,6 +330,9 @@ namespace TownPortal
         // --- lifetime: who destroys a door zone ---
 
         private static readonly List<ZNetView> Live = new List<ZNetView>();
+
+        /// <summary>How many times the world's whole object table has been walked, for the tick timing log.</summary>
+        public static int FullScans;
 
         /// <summary>Starts tracking a loaded portal view so it can expire.</summary>
         public static void Watch(ZNetView view)
@@ -417,6 +421,7 @@ namespace TownPortal
             }
 
             List<ZDOID> leftovers = new List<ZDOID>();
+            FullScans++;
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)
             {
                 ZDO zdo = entry.Value;
@@ -455,6 +460,7 @@ namespace TownPortal
             if (ZDOMan.instance == null) return newest;
 
             int prefab = StringExtensionMethods.GetStableHashCode("TownPortal_ReturnGate");
+            FullScans++;
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)
             {
                 ZDO zdo = entry.Value;
@@ -614,6 +620,7 @@ namespace TownPortal
             if (ZDOMan.instance == null) return newest;
 
             int doorPrefab = StringExtensionMethods.GetStableHashCode("TownPortal_Door");
+            FullScans++;
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)
             {
                 ZDO zdo = entry.Value;
@@ -683,6 +690,8 @@ namespace TownPortal
             int gatePrefab = StringExtensionMethods.GetStableHashCode("TownPortal_ReturnGate");
             List<ZDOID> matches = new List<ZDOID>();
 
+            FullScans++;
+
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)
             {
                 ZDO zdo = entry.Value;
@@ -737,6 +746,7 @@ namespace TownPortal
             int doorPrefab = StringExtensionMethods.GetStableHashCode("TownPortal_Door");
             int gatePrefab = StringExtensionMethods.GetStableHashCode("TownPortal_ReturnGate");
             int count = 0;
+            FullScans++;
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)
             {
                 ZDO zdo = entry.Value;

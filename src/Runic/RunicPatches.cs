@@ -47,7 +47,7 @@ namespace TownPortal.Runic
 
             // The logout choice is recorded only at the start of a respawn, not on every frame
             // while it waits.
-            if (RespawnController.State == RespawnController.Phase.Start)
+            if (RespawnController.State == RespawnController.Phase.Idle)
                 RespawnController.LastWasLogoutPath = wantsLogout;
 
             // The logout point wins when not respawning after a death.
