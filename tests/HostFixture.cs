@@ -81,6 +81,12 @@ namespace TownPortal.Tests
             return output.ToString();
         }
 
+        protected void FaceTo(Vector3 point)
+        {
+            Vector3 from = Me.transform.position;
+            Play("face " + (Mathf.Atan2(point.x - from.x, point.z - from.z) * Mathf.Rad2Deg).ToString(System.Globalization.CultureInfo.InvariantCulture));
+        }
+
         protected static ZDO Only(string prefab)
         {
             int hash = prefab.GetStableHashCode();

@@ -132,8 +132,7 @@ namespace TownPortal.Tests
             Open();
             Play("walk 3", "wait 3");
             Vector3 stand = new Vector3(Only(Content.DoorName).GetFloat("stand_x", 0f), 0f, Only(Content.DoorName).GetFloat("stand_z", 0f));
-            Vector3 gate = Only(Content.GateName).GetPosition();
-            Play("face " + (Mathf.Atan2(gate.x - Me.transform.position.x, gate.z - Me.transform.position.z) * Mathf.Rad2Deg).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            FaceTo(Only(Content.GateName).GetPosition());
             Assert.Contains("Ragnar's return gate (14:5", Play("look"));
             Assert.Contains("MESSAGE: The door closes behind you.", Play("use", "wait 3"));
             Assert.True(new Vector2(Me.transform.position.x - stand.x, Me.transform.position.z - stand.z).magnitude < 1f);
@@ -241,6 +240,7 @@ namespace TownPortal.Tests
             Assert.Contains("MESSAGE: Your Runic Spawn Point is gone. Your door now leads to the starting stones.", Play("wait 2.5"));
             Assert.Equal("", Only(Content.DoorName).GetString("totem_key", ""));
             // The gate is raised again at the door's new destination.
+            Play("wait 1.1");
             Assert.True(Vector3.Distance(Only(Content.GateName).GetPosition(), moved) > 10f);
         }
 
