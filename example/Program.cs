@@ -61,7 +61,9 @@ namespace TownPortal.Example
             }
             catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException || e is OverflowException)
             {
-                System.Console.WriteLine("Could not read \"" + line.Trim() + "\". " + Usage);
+                // Only the form of the line's own verb is shown.
+                string form = Usage.Substring(7).Split(" | ").FirstOrDefault(u => u.Split(' ')[0] == words[0].ToLowerInvariant());
+                System.Console.WriteLine("Could not read \"" + line.Trim() + "\". Use: " + form);
                 return true;
             }
         }
@@ -111,7 +113,7 @@ namespace TownPortal.Example
                     Engine.Step(Frame);
                     break;
                 case "give":
-                    Me.GiveItem(words[1], words.Length > 2 ? (int)Number(words[2]) : 1);
+                    if (!Me.GiveItem(words[1], words.Length > 2 ? (int)Number(words[2]) : 1)) System.Console.WriteLine("No item " + words[1] + ".");
                     break;
                 case "craft":
                     System.Console.WriteLine(Me.Craft(words[1]));
@@ -127,7 +129,7 @@ namespace TownPortal.Example
                     System.Console.WriteLine(Me.InPlaceMode() ? "Building. Pieces: " + string.Join(", ", Me.BuildablePieces()) : "Not building.");
                     break;
                 case "spawn":
-                    World.Spawn(words[1]);
+                    if (World.Spawn(words[1]) == null) System.Console.WriteLine("No prefab " + words[1] + ".");
                     Engine.Step(Frame);
                     break;
                 case "bed":
