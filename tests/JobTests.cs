@@ -72,6 +72,9 @@ namespace TownPortal.Tests
             Assert.EndsWith("inventory: Tome of Town Portal x1", Play("status").Trim());
             Assert.NotNull(Shared(Content.TomeName).m_icons[0]);
             Assert.NotNull(Shared(Content.MysteriousName).m_icons[0]);
+            MeshFilter book = ObjectDB.instance.GetItemPrefab(Content.TomeName).transform.Find("attach").GetComponent<MeshFilter>();
+            Assert.Equal("TownPortal_Tome", book.sharedMesh.name);
+            Assert.Equal("TownPortal_Tome_Mat", book.GetComponent<MeshRenderer>().sharedMaterial.name);
             Assert.Contains("Left Alt + H or L2 + right stick", Shared(Content.TomeName).m_description);
             Assert.DoesNotContain("stand-in", World.BootOutput);
             Assert.DoesNotContain("missing from the plugin", World.BootOutput);
@@ -151,7 +154,7 @@ namespace TownPortal.Tests
             // A frame passes first, so the door has started, as it would in a running game.
             Play("wait 0.1");
             Thread.Sleep(1100);
-            Play("wait 1.2");
+            Assert.DoesNotContain("leftover", Play("wait 1.2"));
             Assert.Equal(0, Count(Content.DoorName));
             Assert.DoesNotContain("town portal", Play("map"));
         }
@@ -206,10 +209,11 @@ namespace TownPortal.Tests
         [Fact]
         public void J13_DeathBringsThePlayerBackAtTheClaimedStone()
         {
+            Play("goto 40 0");
             Claim();
             Vector3 spot = Only(TotemPrefab.PrefabName).GetPosition();
-            Play("goto 40 0");
-            Assert.Contains("You respawn at", Play("die"));
+            string died = Play("goto 60 0", "die");
+            Assert.Contains("Respawning at Runic Spawn Point", died);
             Assert.True(Vector3.Distance(Me.transform.position, spot) < 2.5f);
             ZDO stone = Only(TotemPrefab.PrefabName);
             ZNetScene.instance.Destroy(ZNetScene.instance.m_instances[stone].gameObject);

@@ -57,6 +57,21 @@ namespace TownPortal.Tests
         }
 
         [Fact]
+        public void Loot_ALostRollStillSettlesTheChestAndEachPrefabIsLoggedOnce()
+        {
+            Play("config Server.MysteriousTomeDropChance = 0", "config Debug.LogChestPrefabs = true");
+            string output = Play("spawn TreasureChest_blackforest", "face 180", "spawn TreasureChest_blackforest", "wait 0.2",
+                "config Server.MysteriousTomeDropChance = 1", "goto 150 0", "goto 0 0", "wait 0.2");
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, "Tome roll: TreasureChest_blackforest may hold a Mysterious Tome."));
+            int chest = "TreasureChest_blackforest".GetStableHashCode();
+            foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values.Where(z => z.GetPrefab() == chest))
+            {
+                Assert.True(zdo.GetBool("TownPortal_TomeRolled", false));
+                Assert.Equal(0, ZNetScene.instance.m_instances[zdo].GetComponent<Container>().GetInventory().CountItems("Mysterious Tome"));
+            }
+        }
+
+        [Fact]
         public void KeyText_NamesKeysAsTheTomeDescriptionShowsThem()
         {
             Assert.Equal("Left Ctrl + 5", Content.KeyText(new KeyboardShortcut(KeyCode.Alpha5, KeyCode.LeftControl)));
@@ -183,7 +198,9 @@ namespace TownPortal.Tests
             door.Set("expireTicks", 1L);
             foreach (var item in Me.GetInventory().GetAllItems().ToArray())
                 if (item.m_shared.m_name != "Tome of Town Portal") Me.GetInventory().RemoveItem(item);
-            Assert.Contains("MESSAGE: The door has closed.", Play("face 0", "walk 3"));
+            string closed = Play("face 0", "walk 3");
+            Assert.Contains("MESSAGE: The door has closed.", closed);
+            Assert.DoesNotContain("Town portal: stepping through door", closed);
         }
 
         [Fact]
@@ -287,7 +304,7 @@ namespace TownPortal.Tests
         [Fact]
         public void Respawn_AnUnansweredLookupFallsBackToTheLastKnownPlace()
         {
-            Play("give TownPortal_Tome", "console townportal_spawnstone", "use", "goto 40 0");
+            Play("goto 40 0", "give TownPortal_Tome", "console townportal_spawnstone", "use", "goto 60 0");
             Vector3 stone = Only(TotemPrefab.PrefabName).GetPosition();
             string output = null;
             Unanswered("TelriLio_BoatSpawn_Find", () => output = Play("die"));

@@ -31,7 +31,7 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1, SoftDependency = 2
+            HardDependency = 1
         }
 
         public string DependencyGUID { get; } = DependencyGUID;
@@ -41,29 +41,19 @@ namespace BepInEx
     public class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
 
         public override string ToString() => $"{Metadata.Name} {Metadata.Version}";
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        // The chainloader lists the plug-in before creating it, so Info is already its entry.
         protected BaseUnityPlugin()
         {
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>() ?? new BepInPlugin(GetType().FullName, GetType().Name, "0.0");
-            if (!Bootstrap.Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info))
-            {
-                info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
-            }
-            info.Instance = this;
-            Info = info;
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
         }
 
-        public PluginInfo Info { get; }
         public ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
@@ -80,19 +70,7 @@ namespace BepInEx.Bootstrap
         // Jötunn is installed beside BepInEx here, so its assembly is always searched too.
         public static void Load(params Assembly[] assemblies)
         {
-            var types = new List<Type>();
-            foreach (Assembly assembly in assemblies.Append(typeof(Chainloader).Assembly).Distinct())
-            {
-                try
-                {
-                    types.AddRange(assembly.GetTypes());
-                }
-                catch (ReflectionTypeLoadException e)
-                {
-                    types.AddRange(e.Types.Where(t => t != null));
-                }
-            }
-            Load(types.ToArray());
+            Load(assemblies.Append(typeof(Chainloader).Assembly).Distinct().SelectMany(a => a.GetTypes()).ToArray());
         }
 
         public static void Load(params Type[] types)
@@ -134,7 +112,7 @@ namespace BepInEx.Bootstrap
                     return;
                 }
             }
-            var info = new PluginInfo { Metadata = meta, Location = type.Assembly.Location };
+            var info = new PluginInfo { Metadata = meta };
             PluginInfos[guid] = info;
             Log.LogInfo($"Loading [{info}]");
             try
@@ -154,7 +132,7 @@ namespace BepInEx.Logging
 {
     public enum LogLevel
     {
-        None, Fatal, Error, Warning, Message, Info, Debug
+        Error, Warning, Info
     }
 
     public class ManualLogSource(string sourceName)
@@ -166,9 +144,7 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     // Calls each handler on its own, so one that throws is logged and the rest still run.

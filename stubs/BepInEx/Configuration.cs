@@ -34,12 +34,9 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         // Saved keys nothing has bound yet; they are kept and written back.
         public Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntryBase this[string section, string key] => _entries.Find(e => e.Definition == new ConfigDefinition(section, key));
 
@@ -59,10 +56,7 @@ namespace BepInEx.Configuration
             {
                 entry.SetSerializedValue(saved);
             }
-            if (SaveOnConfigSet)
-            {
-                Save();
-            }
+            Save();
             return entry;
         }
 
@@ -129,12 +123,11 @@ namespace BepInEx.Configuration
         // The file is saved before the handlers run, so they already find the new value on disk.
         internal void OnSettingChanged(ConfigEntryBase entry)
         {
-            if (SaveOnConfigSet && !_reloading)
+            if (!_reloading)
             {
                 Save();
             }
             entry.RaiseSettingChanged();
-            SafeEvents.Raise(SettingChanged, Log, this, new SettingChangedEventArgs(entry));
         }
     }
 
@@ -150,22 +143,18 @@ namespace BepInEx.Configuration
         public object[] Tags { get; } = tags ?? new object[0];
     }
 
-    public abstract class AcceptableValueBase(Type valueType)
+    public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; } = valueType;
-
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
-    public class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase(typeof(T)) where T : IComparable
+    public class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase where T : IComparable
     {
         public T MinValue { get; } = minValue;
         public T MaxValue { get; } = maxValue;
 
         public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => Equals(Clamp(value), value);
         public override string ToDescriptionString() => $"# Acceptable value range: From {Text.Write(MinValue)} to {Text.Write(MaxValue)}";
     }
 
@@ -248,11 +237,6 @@ namespace BepInEx.Configuration
         internal override void RaiseSettingChanged() => SafeEvents.Raise(SettingChanged, ConfigFile.Log, this, EventArgs.Empty);
     }
 
-    public sealed class SettingChangedEventArgs(ConfigEntryBase changedSetting) : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; } = changedSetting;
-    }
-
     // The text form of values: invariant culture, lower-case booleans, shortcuts as "H + LeftAlt".
     internal static class Text
     {
@@ -290,7 +274,6 @@ namespace BepInEx.Configuration
 
         // True on the frame the main key goes down while every modifier is held.
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
 
         public override string ToString() => Keys.Length == 0 ? "None" : string.Join(" + ", Keys);
 

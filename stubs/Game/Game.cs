@@ -62,8 +62,7 @@ public class Game : MonoBehaviour
         m_respawnDelayLeft = Mathf.Max(0f, delay);
     }
 
-    // Asked every frame of a respawn until it answers: the logout point when not after a death,
-    // else the bed, else the start location; each waits for the load time and its area.
+    // Asked every frame of a respawn until the chosen point has waited the load time and its area is ready.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool FindSpawnPoint(out Vector3 point, out bool usedLogoutPoint, float dt)
     {

@@ -8,17 +8,6 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
-    protected virtual void Awake()
-    {
-        // A dropped item points back at its registered prefab, as the game does, so it can be
-        // saved and spawned again by name.
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(World.PrefabName(name)) : null;
-        if (prefab != null)
-        {
-            m_itemData.m_dropPrefab = prefab;
-        }
-    }
-
     [Serializable]
     public class ItemData
     {
@@ -28,8 +17,7 @@ public class ItemDrop : MonoBehaviour
         public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
-        // The shared data stays shared between copies, like the game, so an item in an inventory
-        // and its registered prefab hold the very same SharedData.
+        // As in the game, copies share one SharedData with their registered prefab.
         public ItemData Clone()
         {
             ItemData copy = (ItemData)MemberwiseClone();
@@ -41,7 +29,7 @@ public class ItemDrop : MonoBehaviour
 
         public enum ItemType
         {
-            None = 0, Material = 1, Consumable = 2, Trophy = 13, Misc = 16, Utility = 18, Tool = 19
+            Material = 1, Misc = 16, Tool = 19
         }
 
         [Serializable]
@@ -53,15 +41,14 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
-                public bool m_teleportable = true;
+            public bool m_teleportable = true;
             public Sprite[] m_icons = new Sprite[0];
             public PieceTable m_buildPieces;
         }
     }
 }
 
-// A grid of item stacks, counted in slots. Every change raises m_onChanged, which the owner uses to
-// learn materials (a player) or to save itself into its ZDO (a container).
+// Every change raises m_onChanged, so that a player learns materials and a container saves itself.
 public class Inventory
 {
     public string m_name;
@@ -119,15 +106,22 @@ public class Inventory
 
     public bool AddItem(GameObject prefab, int amount)
     {
+        ItemDrop.ItemData item = amount > 0 ? FromPrefab(prefab, amount) : null;
+        return item != null && AddItem(item);
+    }
+
+    // A new stack of a registered item, which keeps its prefab so that it can be saved by name.
+    private static ItemDrop.ItemData FromPrefab(GameObject prefab, int stack)
+    {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null || amount <= 0)
+        if (drop == null)
         {
-            return false;
+            return null;
         }
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab;
-        item.m_stack = amount;
-        return AddItem(item);
+        item.m_stack = stack;
+        return item;
     }
 
     private bool CanAdd(ItemDrop.ItemData item)
@@ -190,8 +184,7 @@ public class Inventory
         return removed;
     }
 
-    // Items are written by their prefab name, so loading finds the registered prefab (and its
-    // shared data and custom data) again.
+    // Items are written by their prefab name, so loading finds the registered prefab again.
     public void Save(ZPackage pkg)
     {
         pkg.Write(m_inventory.Count);
@@ -209,20 +202,13 @@ public class Inventory
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {
-            string prefabName = pkg.ReadString();
-            int stack = pkg.ReadInt();
+            ItemDrop.ItemData item = FromPrefab(ObjectDB.instance.GetItemPrefab(pkg.ReadString()), pkg.ReadInt());
             int quality = pkg.ReadInt();
-            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
-            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-            if (drop == null)
+            if (item != null)
             {
-                continue;
+                item.m_quality = quality;
+                m_inventory.Add(item);
             }
-            ItemDrop.ItemData item = drop.m_itemData.Clone();
-            item.m_dropPrefab = prefab;
-            item.m_stack = stack;
-            item.m_quality = quality;
-            m_inventory.Add(item);
         }
         Changed();
     }
@@ -238,7 +224,6 @@ public class Inventory
     }
 }
 
-// The game's registry of item prefabs, recipes and status effects.
 public class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
@@ -262,17 +247,7 @@ public class ObjectDB : MonoBehaviour
         return null;
     }
 
-    public StatusEffect GetStatusEffect(int nameHash)
-    {
-        foreach (StatusEffect effect in m_StatusEffects)
-        {
-            if (effect != null && effect.NameHash() == nameHash)
-            {
-                return effect;
-            }
-        }
-        return null;
-    }
+    public StatusEffect GetStatusEffect(int nameHash) { return StatusEffect.Find(m_StatusEffects, nameHash); }
 
     public Recipe GetRecipe(ItemDrop.ItemData item)
     {
@@ -320,10 +295,21 @@ public class StatusEffect : ScriptableObject
     public virtual bool IsDone() { return m_ttl > 0f && m_time > m_ttl; }
 
     public float GetRemaningTime() { return m_ttl - m_time; }
+
+    internal static StatusEffect Find(List<StatusEffect> effects, int nameHash)
+    {
+        foreach (StatusEffect effect in effects)
+        {
+            if (effect != null && effect.NameHash() == nameHash)
+            {
+                return effect;
+            }
+        }
+        return null;
+    }
 }
 
-// The status effects on one character. Each one is a copy of the ObjectDB effect, so its timer is
-// its own; the character's Update advances them and drops those whose time is up.
+// Each effect on a character is a copy of the ObjectDB one, so its timer is its own.
 public class SEMan
 {
     public List<StatusEffect> m_statusEffects = new List<StatusEffect>();
@@ -333,17 +319,7 @@ public class SEMan
 
     public bool HaveStatusEffect(int nameHash) { return GetStatusEffect(nameHash) != null; }
 
-    public StatusEffect GetStatusEffect(int nameHash)
-    {
-        foreach (StatusEffect effect in m_statusEffects)
-        {
-            if (effect.NameHash() == nameHash)
-            {
-                return effect;
-            }
-        }
-        return null;
-    }
+    public StatusEffect GetStatusEffect(int nameHash) { return StatusEffect.Find(m_statusEffects, nameHash); }
 
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int variant = -1)
     {

@@ -57,14 +57,6 @@ public class ZNet : MonoBehaviour
         instance = this;
     }
 
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
     public bool IsServer() => true;
     public bool IsDedicated() => false;
     public long GetWorldUID() => m_worldUID;
@@ -98,8 +90,7 @@ public class ZNet : MonoBehaviour
         return player != null ? player.transform.position : m_referencePosition;
     }
 
-    // Stand-in extra: a player joins. Their character ZDO belongs to them and has no prefab, so
-    // the host's scene does not build a body for it; it only carries their player id.
+    // Stand-in extra: a player joins. Their character ZDO has no prefab, so no body is built for it.
     public ZNetPeer AddPeer(string playerName, bool admin)
     {
         var peer = new ZNetPeer
@@ -125,7 +116,6 @@ public class ZNet : MonoBehaviour
     }
 }
 
-// A binary writer and reader over one buffer, like the game's package.
 public class ZPackage
 {
     private readonly MemoryStream m_stream;
@@ -147,16 +137,9 @@ public class ZPackage
 
     public void Write(bool v) => m_writer.Write(v);
     public void Write(int v) => m_writer.Write(v);
-    public void Write(uint v) => m_writer.Write(v);
     public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v ?? "");
-
-    public void Write(byte[] v)
-    {
-        m_writer.Write(v.Length);
-        m_writer.Write(v);
-    }
 
     public void Write(Vector3 v)
     {
@@ -179,22 +162,12 @@ public class ZPackage
         m_writer.Write(id.ID);
     }
 
-    public void Write(ZPackage pkg)
-    {
-        Write(pkg.GetArray());
-    }
-
     public bool ReadBool() => m_reader.ReadBoolean();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public string ReadString() => m_reader.ReadString();
-
-    public byte[] ReadByteArray()
-    {
-        return m_reader.ReadBytes(m_reader.ReadInt32());
-    }
 
     public Vector3 ReadVector3()
     {
@@ -217,23 +190,16 @@ public class ZPackage
         return new ZDOID(user, ReadUInt());
     }
 
-    public ZPackage ReadPackage()
-    {
-        return new ZPackage(ReadByteArray());
-    }
-
     public byte[] GetArray()
     {
         return m_stream.ToArray();
     }
 
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() => (int)m_stream.Length;
 }
 
-// Routed calls. The host delivers calls to itself (and its part of a call to everybody) at once;
-// the peers exist only as names, so what they would receive is recorded and printed.
+// Calls to the host run at once; peers exist only as names, so their calls are recorded and printed.
 public class ZRoutedRpc
 {
     public const long Everybody = 0L;
@@ -255,10 +221,7 @@ public class ZRoutedRpc
         return ZDOMan.GetSessionID();
     }
 
-    public void Register(string name, System.Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, System.Action<long, T> f) => m_functions[name] = f;
-    public void Register<T1, T2>(string name, System.Action<long, T1, T2> f) => m_functions[name] = f;
-    public void Register<T1, T2, T3>(string name, System.Action<long, T1, T2, T3> f) => m_functions[name] = f;
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
@@ -292,8 +255,7 @@ public class ZRoutedRpc
         Deliver(sender, ZDOID.None, methodName, parameters);
     }
 
-    // A call aimed at a ZDO goes to the ZNetView of its loaded instance; without one it is
-    // dropped, as the game drops calls for objects nobody has loaded.
+    // A call aimed at a ZDO goes to its loaded instance; as in the game, it is dropped without one.
     private void Deliver(long sender, ZDOID targetZDO, string methodName, object[] parameters)
     {
         if (targetZDO.IsNone())
@@ -312,9 +274,8 @@ public class ZRoutedRpc
         }
     }
 
-    // Runs a handler with the sender first. Packages are copied, because in the game every
-    // receiver reads its own copy from the start; numbers are converted to the declared type, as
-    // the wire format would. A handler that throws is reported, not passed back to the caller.
+    // As over the wire, each receiver reads its own copy of a package and numbers arrive as the
+    // declared type. A handler that throws is reported, not passed back to the caller.
     internal static void Call(System.Delegate f, string methodName, long sender, object[] parameters)
     {
         System.Reflection.ParameterInfo[] types = f.Method.GetParameters();

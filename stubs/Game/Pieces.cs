@@ -10,8 +10,6 @@ public class Piece : MonoBehaviour
 {
     public string m_name = "";
     public string m_description = "";
-    public Sprite m_icon;
-    public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
 
     [Serializable]
@@ -24,7 +22,6 @@ public class Piece : MonoBehaviour
     }
 }
 
-// The list of pieces a build tool offers.
 public class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
@@ -62,7 +59,6 @@ public class CraftingStation : MonoBehaviour
 
 public class WearNTear : MonoBehaviour
 {
-    public float m_health = 400f;
 }
 
 public class HoverText : MonoBehaviour, Hoverable
@@ -74,7 +70,6 @@ public class HoverText : MonoBehaviour, Hoverable
     public string GetHoverName() { return Localization.instance.Localize(m_text); }
 }
 
-// Loot a container starts with: every entry, with a stack between its bounds.
 [Serializable]
 public class DropTable
 {
@@ -89,8 +84,7 @@ public class DropTable
     }
 }
 
-// A chest. Its items live in its ZDO, so a chest that is unloaded and loaded again keeps them; the
-// default loot is added once, when the ZDO is new.
+// Its items live in its ZDO, so a chest loaded again keeps them; the default loot comes once.
 public class Container : MonoBehaviour, Hoverable
 {
     private const string AddedDefaultItems = "addedDefaultItems";
@@ -192,7 +186,6 @@ public class TeleportWorld : MonoBehaviour, Hoverable
     public string GetHoverName() { return Localization.instance.Localize("$piece_portal"); }
 }
 
-// A set of effect prefabs made together, e.g. the burst when a portal connects.
 [Serializable]
 public class EffectList
 {
@@ -258,8 +251,7 @@ public class EffectArea : MonoBehaviour
     [Flags]
     public enum Type
     {
-        None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64,
-        PrivateProperty = 128
+        None = 0, PlayerBase = 4
     }
 
     protected virtual void Awake()

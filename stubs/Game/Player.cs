@@ -37,8 +37,6 @@ public class Character : MonoBehaviour
 
     public bool IsBoss() { return m_boss; }
 
-    public virtual bool IsDead() { return false; }
-
     public SEMan GetSEMan() { return m_seman; }
 
     // Only the local player has a screen to show messages on.
@@ -88,7 +86,7 @@ public class Player : Humanoid
 
     public enum RequirementMode
     {
-        CanBuild, IsKnown, CanAlmostBuild
+        CanBuild, IsKnown
     }
 
     protected override void Awake()
@@ -157,7 +155,7 @@ public class Player : Humanoid
         return best;
     }
 
-    public override bool IsDead() { return m_dead; }
+    public bool IsDead() { return m_dead; }
 
     public bool IsTeleporting() { return m_teleporting; }
 
@@ -176,8 +174,7 @@ public class Player : Humanoid
         }
     }
 
-    // The pad and keyboard input of one frame. A crouch press toggles crouching, like the game's
-    // crouch button does.
+    // A crouch press toggles crouching, as the game's crouch button does.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool crouch)
     {
@@ -188,15 +185,7 @@ public class Player : Humanoid
         }
     }
 
-    public bool Crouching
-    {
-        get { return m_crouchToggled; }
-    }
-
-    // ---- teleporting ----
-
-    // The player is moved to the target after a short delay, then held there until the scene has
-    // loaded the area around it, and only then set on the ground and let go.
+    // The player moves after a short delay, is held until the area is loaded, then set on the ground.
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (m_teleporting || m_dead)
@@ -259,8 +248,6 @@ public class Player : Humanoid
         return true;
     }
 
-    // ---- walking ----
-
     public void Walk(float meters) { m_walkLeft = Mathf.Max(0f, meters); }
 
     public bool IsWalking
@@ -295,10 +282,7 @@ public class Player : Humanoid
         transform.position = pos;
     }
 
-    // ---- looking and using ----
-
-    // The eye looks a little down, as the camera does, so low things like chests are seen; the ray
-    // starts half a meter ahead so it leaves the player's own capsule first.
+    // The eye looks a little down, as the camera does, so chests are seen; the ray starts outside the capsule.
     private Collider LookAt()
     {
         Vector3 dir = transform.rotation * Quaternion.Euler(m_lookPitch, 0f, 0f) * Vector3.forward;
@@ -327,8 +311,6 @@ public class Player : Humanoid
         Interactable use = hit != null ? hit.GetComponentInParent<Interactable>() : null;
         return use != null && use.Interact(this, false, alt);
     }
-
-    // ---- items, knowledge and crafting ----
 
     public bool GiveItem(string prefabName, int amount)
     {
@@ -360,23 +342,16 @@ public class Player : Humanoid
 
     public bool IsMaterialKnown(string sharedName) { return m_knownMaterial.Contains(sharedName); }
 
-    private bool KnowsAll(Piece.Requirement[] resources)
-    {
-        foreach (Piece.Requirement req in resources)
-        {
-            if (req.m_resItem != null && !m_knownMaterial.Contains(req.m_resItem.m_itemData.m_shared.m_name))
-            {
-                return false;
-            }
-        }
-        return true;
-    }
+    private bool KnowsAll(Piece.Requirement[] resources) => All(resources, (name, amount) => m_knownMaterial.Contains(name));
 
-    private bool HaveAll(Piece.Requirement[] resources)
+    private bool HaveAll(Piece.Requirement[] resources) => All(resources, (name, amount) => m_inventory.CountItems(name) >= amount);
+
+    // Whether every requirement passes the test, given its item's name and the amount.
+    private static bool All(Piece.Requirement[] resources, System.Func<string, int, bool> test)
     {
         foreach (Piece.Requirement req in resources)
         {
-            if (req.m_resItem != null && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount)
+            if (req.m_resItem != null && !test(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount))
             {
                 return false;
             }
@@ -430,8 +405,6 @@ public class Player : Humanoid
         m_inventory.AddItem(prefab, recipe.m_amount);
         return "Crafted " + Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name) + ".";
     }
-
-    // ---- building ----
 
     private ItemDrop.ItemData GetHammer()
     {
@@ -528,10 +501,7 @@ public class Player : Humanoid
         return "Built " + Localization.instance.Localize(piece.m_name) + ".";
     }
 
-    // ---- death ----
-
-    // The profile keeps what the player carries and knows; the body goes, and the game is asked
-    // for a respawn after a death.
+    // The profile keeps what the player carries and knows for the next body.
     public void Kill()
     {
         if (m_dead)

@@ -17,8 +17,7 @@ public class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        // Fields are copied by Instantiate, so a clone starts with its original's ZDO and
-        // handlers; neither belongs to the clone.
+        // Instantiate copied the original's ZDO and handlers; neither belongs to the clone.
         m_functions = new Dictionary<string, System.Delegate>();
         if (m_initZDO != null)
         {
@@ -60,19 +59,23 @@ public class ZNetView : MonoBehaviour
         m_zdo = zdo;
     }
 
-    // An owned object that is not persistent lives only as long as its instance, so its ZDO goes
-    // with it; otherwise the scene would raise it again (a dead player's body, for one).
+    // A non-persistent object's ZDO goes with it, else the scene would raise it again (a dead body, say).
     private void OnDestroy()
     {
-        if (m_zdo == null)
+        if (m_zdo != null)
         {
-            return;
+            Release(!m_zdo.Persistent);
         }
+    }
+
+    // Unlinks this instance from the scene, and destroys the ZDO too when asked (only its owner can).
+    internal void Release(bool destroyZdo)
+    {
         if (IsAttachedHere(m_zdo))
         {
             ZNetScene.instance.m_instances.Remove(m_zdo);
         }
-        if (!m_zdo.Persistent && m_zdo.IsOwner() && m_zdo.IsValid() && ZDOMan.instance != null)
+        if (destroyZdo && ZDOMan.instance != null)
         {
             ZDOMan.instance.DestroyZDO(m_zdo);
         }
@@ -93,9 +96,6 @@ public class ZNetView : MonoBehaviour
         return m_zdo != null && m_zdo.IsOwner();
     }
 
-    public void Register(string name, System.Action<long> f) => m_functions[name] = f;
-    public void Register<T>(string name, System.Action<long, T> f) => m_functions[name] = f;
-    public void Register<T1, T2>(string name, System.Action<long, T1, T2> f) => m_functions[name] = f;
     public void Register<T1, T2, T3>(string name, System.Action<long, T1, T2, T3> f) => m_functions[name] = f;
 
     // The call goes to whoever owns the ZDO: the host runs it at once, a peer's call is routed.
@@ -128,13 +128,11 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
 
-    // ZDOs nearer than CreateRange get an instance; instances farther than RemoveRange go. The gap
-    // keeps an object at the edge from coming and going every frame.
+    // The gap between the ranges keeps an object at the edge from coming and going every frame.
     private const float CreateRange = 64f;
     private const float RemoveRange = 80f;
     private const float ReadyRange = 32f;
 
-    public List<GameObject> m_prefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     public Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -144,30 +142,11 @@ public class ZNetScene : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        foreach (GameObject prefab in m_prefabs)
-        {
-            if (prefab != null)
-            {
-                m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-            }
-        }
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
     }
 
     // Stand-in extra: the game fills its lists in the editor; here prefabs are added at boot.
     public void AddPrefab(GameObject prefab)
     {
-        if (!m_prefabs.Contains(prefab))
-        {
-            m_prefabs.Add(prefab);
-        }
         m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
@@ -176,19 +155,9 @@ public class ZNetScene : MonoBehaviour
         return GetPrefab(name.GetStableHashCode());
     }
 
-    // A prefab put straight into m_prefabs is still found, and indexed from then on.
     public GameObject GetPrefab(int hash)
     {
-        if (m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab != null)
-        {
-            return prefab;
-        }
-        prefab = m_prefabs.Find(p => p != null && p.name.GetStableHashCode() == hash);
-        if (prefab != null)
-        {
-            m_namedPrefabs[hash] = prefab;
-        }
-        return prefab;
+        return m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab != null ? prefab : null;
     }
 
     // Removes an object; the host's own objects take their ZDO with them.
@@ -199,17 +168,9 @@ public class ZNetScene : MonoBehaviour
             return;
         }
         ZNetView view = go.GetComponent<ZNetView>();
-        ZDO zdo = view != null ? view.GetZDO() : null;
-        if (zdo != null)
+        if (view != null && view.GetZDO() != null)
         {
-            if (m_instances.TryGetValue(zdo, out ZNetView loaded) && ReferenceEquals(loaded, view))
-            {
-                m_instances.Remove(zdo);
-            }
-            if (zdo.IsOwner() && ZDOMan.instance != null)
-            {
-                ZDOMan.instance.DestroyZDO(zdo);
-            }
+            view.Release(true);
         }
         UnityEngine.Object.Destroy(go);
     }
@@ -287,8 +248,7 @@ public class ZNetScene : MonoBehaviour
             ZNetView.m_initZDO = zdo;
             GameObject go = UnityEngine.Object.Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
             ZNetView.m_initZDO = null;
-            // An inactive prefab makes an inactive copy that has not woken yet; it is linked now so
-            // the ZDO is not raised twice, and keeps the link when it wakes.
+            // An inactive prefab gives a copy that has not woken; linking it now stops a second copy.
             ZNetView view = go.GetComponent<ZNetView>();
             if (!m_instances.ContainsKey(zdo) && view != null)
             {

@@ -17,12 +17,9 @@ public interface Hoverable
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
-// Words by token: "$KEY_Use" in a text becomes the word stored under "KEY_Use". Unknown tokens are
-// left as they are, so a missing word shows up plainly.
+// "$KEY_Use" becomes the word stored under "KEY_Use"; unknown tokens stay, so a missing word shows.
 public class Localization
 {
     private static Localization s_instance;
@@ -177,15 +174,11 @@ public class Terminal : MonoBehaviour
     public class ConsoleCommand
     {
         public string Command;
-        public string Description;
-        public bool IsCheat;
         private readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
         {
             Command = command;
-            Description = description;
-            IsCheat = isCheat;
             m_action = action;
             commands[command.ToLowerInvariant()] = this;
         }
@@ -199,12 +192,10 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
 
         public ConsoleEventArgs(string line, Terminal context)
         {
-            FullLine = line;
             Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Context = context;
         }
@@ -224,25 +215,21 @@ public class Terminal : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void InitTerminal()
     {
-        new ConsoleCommand("setkey", "[name] Sets a global key.", args =>
+        KeyCommand("setkey", "Setting global key ", key => ZoneSystem.instance.SetGlobalKey(key));
+        KeyCommand("removekey", "Removed global key ", key => ZoneSystem.instance.RemoveGlobalKey(key));
+    }
+
+    private static void KeyCommand(string name, string done, Action<string> change)
+    {
+        new ConsoleCommand(name, "[name]", args =>
         {
             if (args.Length < 2)
             {
-                args.Context.AddString("Syntax: setkey [name]");
+                args.Context.AddString("Syntax: " + name + " [name]");
                 return;
             }
-            ZoneSystem.instance.SetGlobalKey(args[1]);
-            args.Context.AddString("Setting global key " + args[1]);
-        }, true);
-        new ConsoleCommand("removekey", "[name] Removes a global key.", args =>
-        {
-            if (args.Length < 2)
-            {
-                args.Context.AddString("Syntax: removekey [name]");
-                return;
-            }
-            ZoneSystem.instance.RemoveGlobalKey(args[1]);
-            args.Context.AddString("Removed global key " + args[1]);
+            change(args[1]);
+            args.Context.AddString(done + args[1]);
         }, true);
     }
 
@@ -291,7 +278,6 @@ public class Console : Terminal
     }
 }
 
-// The game's input layer over the engine's keys and pad buttons.
 public class ZInput
 {
     public static ZInput instance = new ZInput();
@@ -352,12 +338,9 @@ public class Trader : MonoBehaviour, Hoverable, Interactable
         StoreGui.instance.Show(this);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) { return false; }
 }
 
-// The shop window: one row per available item, copied from the template row m_listElement (with
-// TMP_Text children "name" and "price") under m_listRoot.
+// The shop window: a row per available item, copied from the template row under m_listRoot.
 public class StoreGui : MonoBehaviour
 {
     public static StoreGui instance;
@@ -409,19 +392,15 @@ public class StoreGui : MonoBehaviour
             GameObject row = Instantiate(m_listElement, m_listRoot);
             row.SetActive(true);
             string name = Localization.instance.Localize(item.m_prefab.m_itemData.m_shared.m_name);
-            SetText(row, "name", item.m_stack > 1 ? name + " x" + item.m_stack : name);
-            SetText(row, "price", item.m_price.ToString());
+            Label(row, "name").text = item.m_stack > 1 ? name + " x" + item.m_stack : name;
+            Label(row, "price").text = item.m_price.ToString();
             m_itemList.Add(row);
         }
     }
 
-    private static void SetText(GameObject row, string label, string value)
+    private static TMPro.TMP_Text Label(GameObject row, string label)
     {
-        Transform child = row.transform.Find(label);
-        if (child != null)
-        {
-            child.GetComponent<TMPro.TMP_Text>().text = value;
-        }
+        return row.transform.Find(label).GetComponent<TMPro.TMP_Text>();
     }
 
     // What the window shows, one "<item name>: <price>" line per row.
@@ -430,8 +409,7 @@ public class StoreGui : MonoBehaviour
         List<string> rows = new List<string>();
         foreach (GameObject row in m_itemList)
         {
-            rows.Add(row.transform.Find("name").GetComponent<TMPro.TMP_Text>().text + ": "
-                + row.transform.Find("price").GetComponent<TMPro.TMP_Text>().text);
+            rows.Add(Label(row, "name").text + ": " + Label(row, "price").text);
         }
         return rows;
     }

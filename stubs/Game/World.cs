@@ -15,8 +15,7 @@ public static class World
     private static Mesh s_cube;
     private static Shader s_standard;
 
-    // Creates the world, then steps one frame so plug-ins see the prefabs, then places Haldor and
-    // starts the game; the player spawns over the next frames.
+    // One frame runs before Haldor and the game start, so plug-ins see the prefabs first.
     public static void Boot(string playerName)
     {
         new Shader("Custom/Creature", "_Color", "_MainTex", "_BumpMap", "_BumpScale", "_MetallicGlossMap", "_Metallic",
@@ -37,8 +36,6 @@ public static class World
         BuildContent();
         Engine.Step(Frame);
 
-        // Haldor comes after the first frame, as a trader's location loads after the game's
-        // registries are complete.
         GameObject haldor = new GameObject("Haldor");
         haldor.layer = LayerMask.NameToLayer("character");
         haldor.transform.position = new Vector3(30f, 32f, 30f);
@@ -84,36 +81,23 @@ public static class World
         return StoreGui.instance.Rows();
     }
 
-    public static string PrefabName(string name) { return name.Replace("(Clone)", "").Trim(); }
-
-    // ---- content ----
-
     private static void BuildContent()
     {
         GameObject container = new GameObject("_GamePrefabs");
         container.SetActive(false);
         s_prefabs = container.transform;
-        s_cube = new Mesh { name = "cube" };
-        s_cube.vertices = new[]
-        {
-            new Vector3(-0.5f, 0f, -0.5f), new Vector3(0.5f, 0f, -0.5f), new Vector3(0.5f, 1f, -0.5f), new Vector3(-0.5f, 1f, -0.5f),
-            new Vector3(-0.5f, 0f, 0.5f), new Vector3(0.5f, 0f, 0.5f), new Vector3(0.5f, 1f, 0.5f), new Vector3(-0.5f, 1f, 0.5f)
-        };
-        s_cube.triangles = new[]
-        {
-            0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7, 0, 1, 5, 0, 5, 4, 3, 6, 2, 3, 7, 6, 0, 4, 7, 0, 7, 3, 1, 2, 6, 1, 6, 5
-        };
+        s_cube = Mesh.Cube();
 
-        Item("Amber", "$item_amber", ItemDrop.ItemData.ItemType.Material, 20, true);
-        Item("SurtlingCore", "$item_surtlingcore", ItemDrop.ItemData.ItemType.Material, 20, true);
-        Item("GreydwarfEye", "$item_greydwarfeye", ItemDrop.ItemData.ItemType.Material, 50, true);
-        Item("LeatherScraps", "$item_leatherscraps", ItemDrop.ItemData.ItemType.Material, 50, true);
-        Item("DeerHide", "$item_deerhide", ItemDrop.ItemData.ItemType.Material, 50, true);
-        Item("Coins", "$item_coins", ItemDrop.ItemData.ItemType.Material, 999, true);
-        Item("Stone", "$item_stone", ItemDrop.ItemData.ItemType.Material, 50, true);
-        Item("Wood", "$item_wood", ItemDrop.ItemData.ItemType.Material, 50, true);
-        Item("CopperOre", "$item_copperore", ItemDrop.ItemData.ItemType.Material, 30, false);
-        ItemDrop hammer = Item("Hammer", "$item_hammer", ItemDrop.ItemData.ItemType.Tool, 1, true);
+        Item("Amber", ItemDrop.ItemData.ItemType.Material, 20, true);
+        Item("SurtlingCore", ItemDrop.ItemData.ItemType.Material, 20, true);
+        Item("GreydwarfEye", ItemDrop.ItemData.ItemType.Material, 50, true);
+        Item("LeatherScraps", ItemDrop.ItemData.ItemType.Material, 50, true);
+        Item("DeerHide", ItemDrop.ItemData.ItemType.Material, 50, true);
+        Item("Coins", ItemDrop.ItemData.ItemType.Material, 999, true);
+        Item("Stone", ItemDrop.ItemData.ItemType.Material, 50, true);
+        Item("Wood", ItemDrop.ItemData.ItemType.Material, 50, true);
+        Item("CopperOre", ItemDrop.ItemData.ItemType.Material, 30, false);
+        ItemDrop hammer = Item("Hammer", ItemDrop.ItemData.ItemType.Tool, 1, true);
 
         GameObject workbench = Prefab("piece_workbench", "piece", true);
         Solid(workbench, new Vector3(2f, 1f, 1f));
@@ -130,8 +114,7 @@ public static class World
         MakePiece(chest, "$piece_chest_wood", "Wood", 10);
         chest.AddComponent<Container>().m_name = "$piece_chest_wood";
 
-        PieceTable table = new GameObject("_HammerPieceTable").AddComponent<PieceTable>();
-        table.transform.SetParent(s_prefabs, false);
+        PieceTable table = Child(s_prefabs.gameObject, "_HammerPieceTable", "Default").AddComponent<PieceTable>();
         table.m_pieces.Add(workbench);
         table.m_pieces.Add(chest);
         hammer.m_itemData.m_shared.m_buildPieces = table;
@@ -186,17 +169,14 @@ public static class World
         Child(portal, "light", "effect").AddComponent<Light>().color = new Color(1f, 0.6f, 0.3f);
         Particles(Child(portal, "particles", "effect"), "portal_particles");
 
-        GameObject burst = new GameObject("vfx_portal_connected");
-        burst.transform.SetParent(s_prefabs, false);
+        GameObject burst = Child(s_prefabs.gameObject, "vfx_portal_connected", "Default");
         Particles(burst, "portal_flare");
         teleport.m_connected.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = burst, m_attach = true } };
     }
 
     private static GameObject Prefab(string name, string layer, bool persistent)
     {
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(s_prefabs, false);
-        go.layer = Mathf.Max(0, LayerMask.NameToLayer(layer));
+        GameObject go = Child(s_prefabs.gameObject, name, layer);
         go.AddComponent<ZNetView>().m_persistent = persistent;
         ZNetScene.instance.AddPrefab(go);
         return go;
@@ -231,12 +211,13 @@ public static class World
         go.AddComponent<ParticleSystemRenderer>().sharedMaterial = new Material(s_standard) { name = material };
     }
 
-    private static ItemDrop Item(string name, string token, ItemDrop.ItemData.ItemType type, int stack, bool teleportable)
+    // An item's word is "$item_" and its prefab name in lower case, as in the game.
+    private static ItemDrop Item(string name, ItemDrop.ItemData.ItemType type, int stack, bool teleportable)
     {
         GameObject go = Prefab(name, "item", false);
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
-        shared.m_name = token;
+        shared.m_name = "$item_" + name.ToLowerInvariant();
         shared.m_itemType = type;
         shared.m_maxStackSize = stack;
         shared.m_teleportable = teleportable;

@@ -5,8 +5,7 @@ using UnityEngine;
 
 public static class StringExtensionMethods
 {
-    // Two interleaved multiply-add lanes over the characters, so the same text gives the same
-    // number in every process, unlike string.GetHashCode.
+    // Unlike string.GetHashCode, the same text gives the same number in every process.
     public static int GetStableHashCode(this string str)
     {
         unchecked
@@ -76,7 +75,6 @@ public struct ZDOID : System.IEquatable<ZDOID>
     }
 }
 
-// Hashes of the value names the game itself keeps on ZDOs.
 public static class ZDOVars
 {
     public static readonly int s_playerID = "playerID".GetStableHashCode();
@@ -86,16 +84,12 @@ public static class ZDOVars
     public static readonly int s_items = "items".GetStableHashCode();
 }
 
-// One networked object's data. Values are kept per type, like the game, so an int and a long
-// under the same name do not overwrite each other.
+// Values are kept per type, as in the game, so an int and a long of one name do not clash.
 public class ZDO
 {
     public enum ObjectType
     {
-        Default,
-        Prioritized,
-        Solid,
-        Terrain
+        Default
     }
 
     public ZDOID m_uid;
@@ -117,7 +111,6 @@ public class ZDO
         m_position = position;
     }
 
-    // False once the ZDO has been destroyed; ZNetView.IsValid asks this.
     public bool IsValid()
     {
         return !m_destroyed;
@@ -160,12 +153,9 @@ public class ZDO
     public void Set(int hash, Quaternion value) => Write(hash, value);
 
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
 
     public long GetLong(int hash, long defaultValue = 0L) => Read(hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Read(hash, defaultValue);
@@ -176,12 +166,9 @@ public class ZDO
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => Read(hash, defaultValue);
 
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
 
     public override string ToString()
     {
@@ -199,11 +186,6 @@ public class ZDOMan
     public Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     public Dictionary<ZoneSystem.SectorIndex, List<ZDO>> m_portalObjects = new Dictionary<ZoneSystem.SectorIndex, List<ZDO>>();
     public bool DirtyPortalObjects;
-
-    // Sectors whose persistent objects changed since the last save, and destroyed ids the
-    // peers have not been told about yet.
-    public HashSet<ZoneSystem.SectorIndex> m_dirtySectors = new HashSet<ZoneSystem.SectorIndex>();
-    public List<ZDOID> m_destroySendList = new List<ZDOID>();
 
     private uint m_nextUid;
 
@@ -243,14 +225,15 @@ public class ZDOMan
             return;
         }
         zdo.MarkDestroyed();
-        m_destroySendList.Add(zdo.m_uid);
     }
 
-    // Peers get the destroyed ids in the game; there are no remote copies here, so the list is
-    // simply emptied.
+    // Nothing is saved and no peer holds copies of ZDOs here, so there is nothing to mark or to send.
+    public void SetDirtySector(ZDO zdo)
+    {
+    }
+
     public void SendDestroyed()
     {
-        m_destroySendList.Clear();
     }
 
     // What a peer does when told that a ZDO is gone: drop it, whoever owns it.
@@ -260,14 +243,6 @@ public class ZDOMan
         {
             m_objectsByID.Remove(id);
             zdo.MarkDestroyed();
-        }
-    }
-
-    public void SetDirtySector(ZDO zdo)
-    {
-        if (zdo != null)
-        {
-            m_dirtySectors.Add(ZoneSystem.SectorIndex.Of(zdo.GetPosition()));
         }
     }
 }

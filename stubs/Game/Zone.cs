@@ -6,14 +6,6 @@ using UnityEngine;
 // The world settings a server can switch on; stored as their lower-case names.
 public enum GlobalKeys
 {
-    PlayerDamage,
-    EnemyDamage,
-    ResourceRate,
-    PlayerEvents,
-    DeathKeepEquip,
-    NoBuildCost,
-    NoCraftCost,
-    NoMap,
     NoPortals,
     NoBossPortals,
     TeleportAll
@@ -21,25 +13,10 @@ public enum GlobalKeys
 
 public class ZoneSystem : MonoBehaviour
 {
-    public const float ZoneSize = 64f;
-
     public struct SectorIndex : System.IEquatable<SectorIndex>
     {
         public int x;
         public int y;
-
-        public SectorIndex(int x, int y)
-        {
-            this.x = x;
-            this.y = y;
-        }
-
-        // The sector whose square of ZoneSize metres, centred on its grid point, holds the point.
-        public static SectorIndex Of(Vector3 point)
-        {
-            return new SectorIndex(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize),
-                Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize));
-        }
 
         public bool Equals(SectorIndex other) => x == other.x && y == other.y;
         public override bool Equals(object obj) => obj is SectorIndex other && Equals(other);
@@ -51,45 +28,29 @@ public class ZoneSystem : MonoBehaviour
     {
         public string m_name;
         public Vector3 m_position;
-        public bool m_placed;
     }
 
     public static ZoneSystem instance;
 
     public float m_waterLevel = 30f;
 
-    // The world is a plain at m_groundHeight, with a lake (ground below the water) east of
-    // m_lakeStartX, so both dry and drowned spots exist.
+    // A plain with a lake east of m_lakeStartX, so both dry and drowned spots exist.
     public float m_groundHeight = 32f;
     public float m_lakeStartX = 400f;
     public float m_lakeHeight = 20f;
 
     public List<LocationInstance> m_locationInstances = new List<LocationInstance>
     {
-        new LocationInstance { m_name = "StartTemple", m_position = new Vector3(0f, 32f, 0f), m_placed = true }
+        new LocationInstance { m_name = "StartTemple", m_position = new Vector3(0f, 32f, 0f) }
     };
 
     // Key name (lower case, without a value) to the whole key text, e.g. "playerdamage 50".
     private readonly Dictionary<string, string> m_globalKeys = new Dictionary<string, string>();
-    private System.Func<float, float, float> m_terrain;
 
     private void Awake()
     {
         instance = this;
-        m_terrain = TerrainHeight;
-        Physics.TerrainHeight = m_terrain;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-        if (Physics.TerrainHeight == m_terrain)
-        {
-            Physics.TerrainHeight = null;
-        }
+        Physics.TerrainHeight = TerrainHeight;
     }
 
     private float TerrainHeight(float x, float z)
@@ -108,8 +69,7 @@ public class ZoneSystem : MonoBehaviour
         return true;
     }
 
-    // The highest solid surface under a point seen from heightMargin above it: a floor, a rock or
-    // the ground.
+    // The highest floor, rock or ground under a point, seen from heightMargin above it.
     public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
     {
         int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
@@ -148,9 +108,7 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
     public bool GetGlobalKey(string name) => m_globalKeys.ContainsKey(KeyName(name));
-    public void SetGlobalKey(GlobalKeys key) => SetGlobalKey(key.ToString());
     public void SetGlobalKey(string name) => m_globalKeys[KeyName(name)] = name.Trim().ToLowerInvariant();
-    public void RemoveGlobalKey(GlobalKeys key) => RemoveGlobalKey(key.ToString());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(KeyName(name));
 
     public List<string> GetGlobalKeys()

@@ -31,10 +31,12 @@ namespace Jotunn.Entities
         public Recipe Recipe { get; internal set; }
     }
 
-    public class CustomStatusEffect(StatusEffect statusEffect, bool fixReference)
+    // There are no mock references to fix here, so fixReference changes nothing.
+    public class CustomStatusEffect
     {
-        public StatusEffect StatusEffect { get; } = statusEffect;
-        public bool FixReference { get; set; } = fixReference;
+        public CustomStatusEffect(StatusEffect statusEffect, bool fixReference) => StatusEffect = statusEffect;
+
+        public StatusEffect StatusEffect { get; }
     }
 
     public class CustomPiece
@@ -130,7 +132,5 @@ namespace Jotunn.Configs
         public string Description { get; set; }
         public string PieceTable { get; set; }
         public RequirementConfig[] Requirements { get; set; } = new RequirementConfig[0];
-
-        public void AddRequirement(RequirementConfig requirement) => Requirements = Requirements.Append(requirement).ToArray();
     }
 }

@@ -52,30 +52,34 @@ namespace Jotunn.Utils
 {
     public enum CompatibilityLevel
     {
-        NotEnforced, VersionCheckOnly, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod, NoNeedForSync
+        EveryoneMustHaveMod
     }
 
     public enum VersionStrictness
     {
-        None, Major, Minor, Patch
+        Patch
     }
 
     public enum AdminOnlyStrictness
     {
-        IfOnServer, Always
+        Always
+    }
+
+    // There is one process and no other peer runs mods, so these settings have nothing to enforce.
+    [AttributeUsage(AttributeTargets.Class)]
+    public class NetworkCompatibilityAttribute : Attribute
+    {
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public class NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) : Attribute
+    public class SynchronizationModeAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; } = enforceModOnClients;
-        public VersionStrictness EnforceSameVersion { get; } = enforceSameVersion;
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public class SynchronizationModeAttribute(AdminOnlyStrictness strictness) : Attribute
-    {
-        public AdminOnlyStrictness Strictness { get; } = strictness;
+        public SynchronizationModeAttribute(AdminOnlyStrictness strictness)
+        {
+        }
     }
 }
 
@@ -111,7 +115,4 @@ namespace Jotunn.Managers
 public class ConfigurationManagerAttributes
 {
     public bool? IsAdminOnly;
-    public bool? Browsable;
-    public bool? ReadOnly;
-    public bool? IsAdvanced;
 }

@@ -57,17 +57,7 @@ namespace Jotunn.Managers
             {
                 prefab.AddComponent<ZNetView>().m_persistent = true;
             }
-            var corners = new Vector3[8];
-            for (int i = 0; i < 8; i++)
-            {
-                corners[i] = new Vector3((i & 1) - 0.5f, (i >> 1 & 1) - 0.5f, (i >> 2 & 1) - 0.5f);
-            }
-            prefab.AddComponent<MeshFilter>().sharedMesh = new Mesh
-            {
-                name = "Cube",
-                vertices = corners,
-                triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }
-            };
+            prefab.AddComponent<MeshFilter>().sharedMesh = Mesh.Cube();
             prefab.AddComponent<MeshRenderer>();
             prefab.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 1f);
             return prefab;
@@ -186,7 +176,5 @@ namespace Jotunn.Managers
         private readonly CustomLocalization _localization = new CustomLocalization();
 
         public CustomLocalization GetLocalization() => _localization;
-
-        public void AddTranslation(string language, Dictionary<string, string> words) => _localization.AddTranslation(language, words);
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine;
 public class Light : Behaviour
 {
     public Color color = Color.white;
-    public float intensity = 1f, range = 10f;
 }
 
 public enum ParticleSystemGradientMode
@@ -29,7 +28,7 @@ public class ParticleSystem : Component
 {
     internal MinMaxGradient m_startColor = Color.white, m_lifetimeColor = Color.white, m_speedColor = Color.white;
     internal MinMaxGradient m_trailLifetime = Color.white, m_trailColor = Color.white;
-    internal bool m_lifetimeOn, m_speedOn, m_trailsOn, m_customOn;
+    internal bool m_customOn;
     internal ParticleSystemCustomDataMode[] m_customModes = new ParticleSystemCustomDataMode[2];
     internal MinMaxGradient[] m_customColors = { Color.white, Color.white };
 
@@ -50,7 +49,6 @@ public class ParticleSystem : Component
     {
         internal ParticleSystem s;
 
-        public bool enabled { get => s.m_lifetimeOn; set => s.m_lifetimeOn = value; }
         public MinMaxGradient color { get => s.m_lifetimeColor; set => s.m_lifetimeColor = value; }
     }
 
@@ -58,7 +56,6 @@ public class ParticleSystem : Component
     {
         internal ParticleSystem s;
 
-        public bool enabled { get => s.m_speedOn; set => s.m_speedOn = value; }
         public MinMaxGradient color { get => s.m_speedColor; set => s.m_speedColor = value; }
     }
 
@@ -66,7 +63,6 @@ public class ParticleSystem : Component
     {
         internal ParticleSystem s;
 
-        public bool enabled { get => s.m_trailsOn; set => s.m_trailsOn = value; }
         public MinMaxGradient colorOverLifetime { get => s.m_trailLifetime; set => s.m_trailLifetime = value; }
         public MinMaxGradient colorOverTrail { get => s.m_trailColor; set => s.m_trailColor = value; }
     }
@@ -75,8 +71,7 @@ public class ParticleSystem : Component
     {
         internal ParticleSystem s;
 
-        public bool enabled { get => s.m_customOn; set => s.m_customOn = value; }
-        public void SetMode(ParticleSystemCustomData stream, ParticleSystemCustomDataMode mode) => s.m_customModes[(int)stream] = mode;
+        public bool enabled => s.m_customOn;
         public ParticleSystemCustomDataMode GetMode(ParticleSystemCustomData stream) => s.m_customModes[(int)stream];
         public void SetColor(ParticleSystemCustomData stream, MinMaxGradient gradient) => s.m_customColors[(int)stream] = gradient;
         public MinMaxGradient GetColor(ParticleSystemCustomData stream) => s.m_customColors[(int)stream];
@@ -99,7 +94,6 @@ public class ParticleSystem : Component
         public Gradient gradient { get => gradientMax; set => gradientMax = value; }
 
         public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-        public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
     }
 }
 

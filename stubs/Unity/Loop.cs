@@ -26,7 +26,7 @@ public static class Engine
         {
             if (b._started || !Live(b)) continue;
             b._started = true;
-            if (Send(b, "Start") is IEnumerator routine) b.StartCoroutine(routine);
+            Send(b, "Start");
         }
         foreach (MonoBehaviour b in all)
         {
@@ -41,7 +41,7 @@ public static class Engine
         foreach (Invocation inv in s_invokes.ToArray())
         {
             if (Object.IsNull(inv.owner)) s_invokes.Remove(inv);
-            else if (Time.s_time >= inv.next && inv.owner.gameObject.activeInHierarchy && s_invokes.Contains(inv)) inv.Run();
+            else if (Time.s_time >= inv.next && inv.owner.gameObject.activeInHierarchy) inv.Run();
         }
         Physics.CheckTriggers();
         foreach (MonoBehaviour b in all)
@@ -57,7 +57,7 @@ public static class Engine
         Input.EndFrame();
     }
 
-    private static bool Live(MonoBehaviour b) => !b.destroyed && b._awake && b._enabled && b.gameObject.activeInHierarchy;
+    private static bool Live(MonoBehaviour b) => !b.destroyed && b._awake && b.gameObject.activeInHierarchy;
 
     internal static void Register(Component c)
     {
@@ -94,27 +94,19 @@ public static class Engine
 
     internal static void Wake(MonoBehaviour b)
     {
-        if (!b._awake)
-        {
-            b._awake = true;
-            Send(b, "Awake");
-        }
-        if (!b.destroyed && b._enabled && b.gameObject.activeInHierarchy) Send(b, "OnEnable");
+        if (b._awake) return;
+        b._awake = true;
+        Send(b, "Awake");
     }
 
-    // Runs Awake/OnEnable, or OnDisable, down a hierarchy whose active state just changed, skipping
-    // children that are inactive themselves.
+    // Wakes, or stops the coroutines of, a hierarchy whose active state changed, but not inactive children.
     internal static void ActiveChanged(GameObject go, bool active)
     {
         foreach (Component c in go.comps.ToArray())
         {
             if (!(c is MonoBehaviour b) || b.destroyed) continue;
             if (active && go.activeInHierarchy) Wake(b);
-            else if (!active && b._awake)
-            {
-                if (b._enabled) Send(b, "OnDisable");
-                b.StopAllCoroutines();
-            }
+            else if (!active) b.StopAllCoroutines();
         }
         foreach (Transform child in go.transform.children.ToArray())
         {
@@ -159,9 +151,7 @@ public static class Engine
     // Only behaviours that woke get OnDestroy, as in the engine.
     private static void Farewell(MonoBehaviour b)
     {
-        if (b.destroyed || !b._awake) return;
-        if (b._enabled && b.gameObject.activeInHierarchy) Send(b, "OnDisable");
-        Send(b, "OnDestroy");
+        if (!b.destroyed && b._awake) Send(b, "OnDestroy");
     }
 
     private static void Bury(GameObject go)
@@ -170,7 +160,6 @@ public static class Engine
         foreach (Component c in go.comps) c.destroyed = true;
         foreach (Transform child in go.transform.children) Bury(child.gameObject);
     }
-
 }
 
 internal sealed class Invocation
@@ -179,32 +168,16 @@ internal sealed class Invocation
     public string method;
     public double next;
     public float rate;
-    public bool repeat;
 
     public void Run()
     {
-        if (repeat) next += Math.Max(rate, 1e-4f);
-        else Engine.s_invokes.Remove(this);
+        next += Math.Max(rate, 1e-4f);
         Engine.Send(owner, method);
     }
 }
 
 public class Behaviour : Component
 {
-    internal bool _enabled = true;
-
-    public bool enabled
-    {
-        get => _enabled;
-        set
-        {
-            if (_enabled == value) return;
-            _enabled = value;
-            if (this is MonoBehaviour b && b._awake && !destroyed && gameObject.activeInHierarchy) Engine.Send(b, value ? "OnEnable" : "OnDisable");
-        }
-    }
-
-    public bool isActiveAndEnabled => _enabled && !destroyed && gameObject.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour
@@ -215,34 +188,22 @@ public class MonoBehaviour : Behaviour
     public Coroutine StartCoroutine(IEnumerator routine)
     {
         if (routine == null || destroyed || !gameObject.activeInHierarchy) return null;
-        var c = new Coroutine { owner = this, root = routine };
-        c.stack.Push(routine);
+        var c = new Coroutine { owner = this, routine = routine };
         Engine.s_coroutines.Add(c);
         c.Advance();
         return c;
     }
 
-    public void StopCoroutine(Coroutine routine)
-    {
-        if (routine != null && ReferenceEquals(routine.owner, this)) routine.done = true;
-    }
-
-    public void StopCoroutine(IEnumerator routine) => Engine.s_coroutines.ForEach(c => c.done |= ReferenceEquals(c.owner, this) && c.root == routine);
     public void StopAllCoroutines() => Engine.s_coroutines.ForEach(c => c.done |= ReferenceEquals(c.owner, this));
 
-    public void Invoke(string methodName, float time) => AddInvoke(methodName, time, 0f, false);
-    public void InvokeRepeating(string methodName, float time, float repeatRate) => AddInvoke(methodName, time, repeatRate, true);
-    public void CancelInvoke() => Engine.s_invokes.RemoveAll(i => ReferenceEquals(i.owner, this));
-    public void CancelInvoke(string methodName) => Engine.s_invokes.RemoveAll(i => ReferenceEquals(i.owner, this) && i.method == methodName);
-
-    private void AddInvoke(string methodName, float time, float rate, bool repeat)
+    public void InvokeRepeating(string methodName, float time, float repeatRate)
     {
         if (Engine.FindMethod(GetType(), methodName, 0) == null)
         {
             Debug.LogError("Trying to Invoke method: " + GetType().Name + "." + methodName + " couldn't be called.");
             return;
         }
-        Engine.s_invokes.Add(new Invocation { owner = this, method = methodName, next = Time.s_time + time, rate = rate, repeat = repeat });
+        Engine.s_invokes.Add(new Invocation { owner = this, method = methodName, next = Time.s_time + time, rate = repeatRate });
     }
 }
 
@@ -264,15 +225,13 @@ public sealed class WaitForSecondsRealtime
     public WaitForSecondsRealtime(float time) => seconds = time;
 }
 
-// A running coroutine: a stack of iterators, so that a yielded IEnumerator runs nested inside it.
+// A running coroutine; an exception ends it, and is logged.
 public sealed class Coroutine : YieldInstruction
 {
     internal MonoBehaviour owner;
-    internal IEnumerator root;
-    internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+    internal IEnumerator routine;
     internal bool done;
     private double _gameUntil, _realUntil;
-    private Coroutine _waitFor;
     private int _frame;
 
     internal Coroutine()
@@ -280,49 +239,24 @@ public sealed class Coroutine : YieldInstruction
     }
 
     // Never twice in one frame, and not before its wait is over.
-    internal bool Ready => (_waitFor == null || _waitFor.done) && Time.s_time >= _gameUntil && Time.s_unscaled >= _realUntil && _frame != Time.frameCount;
+    internal bool Ready => Time.s_time >= _gameUntil && Time.s_unscaled >= _realUntil && _frame != Time.frameCount;
 
     internal void Advance()
     {
         _frame = Time.frameCount;
-        _waitFor = null;
         _gameUntil = _realUntil = 0;
-        while (stack.Count > 0)
+        try
         {
-            IEnumerator top = stack.Peek();
-            try
-            {
-                if (!top.MoveNext())
-                {
-                    // The caller of a finished nested routine goes on in the same frame.
-                    stack.Pop();
-                    continue;
-                }
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-                break;
-            }
-            switch (top.Current)
-            {
-                case IEnumerator nested:
-                    stack.Push(nested);
-                    continue;
-                case WaitForSeconds w:
-                    _gameUntil = Time.s_time + w.seconds;
-                    return;
-                case WaitForSecondsRealtime w:
-                    _realUntil = Time.s_unscaled + w.seconds;
-                    return;
-                case Coroutine c:
-                    _waitFor = c;
-                    return;
-                default:
-                    return;
-            }
+            done = !routine.MoveNext();
         }
-        done = true;
+        catch (Exception e)
+        {
+            Debug.LogException(e);
+            done = true;
+        }
+        if (done) return;
+        if (routine.Current is WaitForSeconds w) _gameUntil = Time.s_time + w.seconds;
+        else if (routine.Current is WaitForSecondsRealtime r) _realUntil = Time.s_unscaled + r.seconds;
     }
 }
 
@@ -334,24 +268,21 @@ public static class Time
     public static float unscaledTime => (float)s_unscaled;
     public static float deltaTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
-    public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; private set; }
 
+    // Nothing slows the game down here, so game time and real time advance alike.
     internal static void Advance(float dt)
     {
         frameCount++;
-        unscaledDeltaTime = dt;
-        deltaTime = dt * timeScale;
+        unscaledDeltaTime = deltaTime = dt;
         s_unscaled += dt;
-        s_time += deltaTime;
+        s_time += dt;
     }
 }
 
 // Writes in the shape of the BepInEx console, where the engine's log shows up.
 public static class Debug
 {
-    public static void Log(object message) => Write("Info   ", message);
-    public static void LogWarning(object message) => Write("Warning", message);
     public static void LogError(object message) => Write("Error  ", message);
     public static void LogException(Exception exception) => Write("Error  ", exception);
 

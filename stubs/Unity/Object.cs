@@ -16,7 +16,6 @@ public class Object
     internal bool destroyed, dying;
 
     public virtual string name { get => _name; set => _name = value ?? ""; }
-    public int GetInstanceID() => _id;
 
     // A destroyed object keeps its C# reference but reads as null, as in the engine.
     internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -35,27 +34,22 @@ public class Object
 
     public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) => Engine.DestroyNow(obj);
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, default);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, default);
-    public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-        (T)Clone(original, parent, worldPositionStays, null, default);
+    public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, default);
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, default);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-        (T)Clone(original, null, false, position, rotation);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        (T)Clone(original, parent, false, position, rotation);
+        (T)Clone(original, null, position, rotation);
 
-    private static Object Clone(Object original, Transform parent, bool worldStays, Vector3? position, Quaternion rotation)
+    private static Object Clone(Object original, Transform parent, Vector3? position, Quaternion rotation)
     {
         if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
         if (original is GameObject || original is Component)
         {
             var src = original as GameObject ?? ((Component)original).gameObject;
-            GameObject root = CloneTree(src, parent, worldStays, position, rotation);
+            GameObject root = CloneTree(src, parent, position, rotation);
             return original is Component c ? root.comps[src.comps.IndexOf(c)] : root;
         }
         if (original is Material m) return new Material(m) { name = m.name + "(Clone)" };
-        // Any other asset (a ScriptableObject such as a status effect, a mesh, a texture) is copied
-        // field by field.
+        // Any other asset (a status effect, a mesh) is copied field by field.
         var o = (Object)original.MemberwiseClone();
         o._id = ++s_nextId;
         o.name = original.name + "(Clone)";
@@ -63,20 +57,15 @@ public class Object
         return o;
     }
 
-    private static GameObject CloneTree(GameObject src, Transform parent, bool worldStays, Vector3? position, Quaternion rotation)
+    private static GameObject CloneTree(GameObject src, Transform parent, Vector3? position, Quaternion rotation)
     {
         Dictionary<object, object> map = Copier.NewMap();
         var pairs = new List<(Component, Component)>();
         GameObject root = CopyObjects(src, map, pairs);
-        // Fields are copied once every copy exists, so references into the hierarchy can point
-        // at the copies.
+        // Fields are copied once every copy exists, so references into the hierarchy can point at the copies.
         foreach (var (from, to) in pairs) Copier.CopyComponent(from, to, map);
         root.name = src.name + "(Clone)";
-        if (parent != null)
-        {
-            root.transform.Reparent(parent);
-            if (worldStays) root.transform.SetPositionAndRotation(src.transform.position, src.transform.rotation);
-        }
+        if (parent != null) root.transform.Reparent(parent);
         if (position.HasValue) root.transform.SetPositionAndRotation(position.Value, rotation);
         if (root.activeInHierarchy) Engine.ActiveChanged(root, true);
         return root;
@@ -85,7 +74,7 @@ public class Object
     // Builds the copied objects and components without waking anything yet.
     private static GameObject CopyObjects(GameObject src, Dictionary<object, object> map, List<(Component, Component)> pairs)
     {
-        var go = new GameObject(src.name, src.transform is RectTransform ? new[] { typeof(RectTransform) } : new Type[0]);
+        var go = new GameObject(src.name);
         go.layer = src.layer;
         go._active = src._active;
         Transform from = src.transform, to = go.transform;
@@ -119,7 +108,6 @@ internal static class Copier
 
     internal static void CopyComponent(Component from, Component to, Dictionary<object, object> map)
     {
-        if (from is Behaviour b) ((Behaviour)to)._enabled = b._enabled;
         CopyFields(from, to, null, map);
         to.AfterClone();
     }
@@ -196,11 +184,9 @@ internal static class Copier
 
 public class ScriptableObject : Object
 {
-    public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-
-    public static ScriptableObject CreateInstance(Type type)
+    public static T CreateInstance<T>() where T : ScriptableObject
     {
-        var so = (ScriptableObject)Activator.CreateInstance(type, true);
+        var so = (T)Activator.CreateInstance(typeof(T), true);
         Engine.Send(so, "Awake");
         return so;
     }
@@ -213,22 +199,14 @@ public sealed class GameObject : Object
     private readonly Transform _transform;
     public int layer;
 
-    public GameObject() : this("New Game Object")
-    {
-    }
-
-    // Passing typeof(RectTransform) gives the object a RectTransform, as for UI objects.
-    public GameObject(string name, params Type[] components)
+    public GameObject(string name)
     {
         this.name = name;
-        _transform = Array.IndexOf(components, typeof(RectTransform)) >= 0 ? new RectTransform() : new Transform();
-        _transform.m_gameObject = this;
+        _transform = new Transform { m_gameObject = this };
         comps.Add(_transform);
-        foreach (Type t in components) AddComponent(t);
     }
 
     public Transform transform => _transform;
-    public GameObject gameObject => this;
     public bool activeSelf => _active;
     public bool activeInHierarchy => _active && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
 
@@ -264,17 +242,9 @@ public sealed class GameObject : Object
     }
 
     public T GetComponent<T>() => comps.OfType<T>().FirstOrDefault();
-    public Component GetComponent(Type type) => comps.Find(type.IsInstanceOfType);
-    public T[] GetComponents<T>() => comps.OfType<T>().ToArray();
     public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
         (includeInactive || activeInHierarchy ? Tree(includeInactive) : new GameObject[0]).SelectMany(g => g.comps.OfType<T>()).ToArray();
-
-    public bool TryGetComponent<T>(out T component)
-    {
-        component = GetComponent<T>();
-        return component != null;
-    }
 
     // This object and those under it, parents first; inactive ones (and all under them) only when asked.
     private IEnumerable<GameObject> Tree(bool includeInactive) => new[] { this }.Concat(_transform.children
@@ -302,9 +272,6 @@ public class Component : Object
     public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
 
     public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-    public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
-    public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentInParent<T>(includeInactive);

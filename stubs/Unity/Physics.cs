@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine: colliders, Rigidbody, layers, the queries (Raycast, CheckBox,
-// OverlapBox) over collider boxes and the game's terrain, and trigger entry checks each frame.
+// Stand-in for the Unity engine: colliders, Rigidbody, layers, the queries (Raycast, CheckBox) over
+// collider boxes and the game's terrain, and trigger entry checks each frame.
 using System;
 using System.Collections.Generic;
 
@@ -17,14 +17,7 @@ public struct RaycastHit
     public Collider collider;
 }
 
-public struct Bounds
-{
-    public Vector3 center, extents;
-
-    public Bounds(Vector3 center, Vector3 size) => (this.center, extents) = (center, size * 0.5f);
-}
-
-public class Collider : Component
+public abstract class Collider : Component
 {
     public bool enabled = true;
     public bool isTrigger;
@@ -33,12 +26,7 @@ public class Collider : Component
     internal bool Live => !destroyed && enabled && gameObject.activeInHierarchy;
 
     // The world box that queries test: centre, orientation and half size.
-    internal virtual void Box(out Vector3 center, out Quaternion rotation, out Vector3 half)
-    {
-        center = transform.position;
-        rotation = transform.rotation;
-        half = Vector3.zero;
-    }
+    internal abstract void Box(out Vector3 center, out Quaternion rotation, out Vector3 half);
 
     // The box's local centre and half size turned into the world by this transform.
     protected void Place(Vector3 localCenter, Vector3 localHalf, out Vector3 center, out Quaternion rotation, out Vector3 half)
@@ -89,25 +77,12 @@ public class CapsuleCollider : Collider
     }
 }
 
-public class MeshCollider : Collider
-{
-    public Mesh sharedMesh;
-
-    internal override void Box(out Vector3 c, out Quaternion r, out Vector3 h)
-    {
-        Bounds b = sharedMesh != null ? sharedMesh.bounds : default;
-        Place(b.center, b.extents, out c, out r, out h);
-    }
-}
-
 // Nothing falls here; a body marks what can enter triggers and holds a velocity.
 public class Rigidbody : Component
 {
-    public bool isKinematic, useGravity = true;
     public Vector3 linearVelocity;
 
     public Vector3 position { get => transform.position; set => transform.position = value; }
-    public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 }
 
 public struct LayerMask
@@ -120,13 +95,7 @@ public struct LayerMask
         "character_net", "skybox", "vehicle", "smoke", null, null
     };
 
-    public int value;
-
-    public static implicit operator int(LayerMask mask) => mask.value;
-    public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
-
     public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(s_names, layerName);
-    public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
 
     // Unknown names add nothing to the mask.
     public static int GetMask(params string[] layerNames)
@@ -149,10 +118,6 @@ public static class Physics
     public static Func<float, float, float> TerrainHeight;
 
     private static HashSet<(Collider, Collider)> s_touching = new HashSet<(Collider, Collider)>();
-
-    public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = AllLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-        Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
     // The nearest hit among the colliders and the terrain (whose hits have no collider).
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
@@ -186,11 +151,16 @@ public static class Physics
     public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
     {
-        if (OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0) return true;
+        // An all-zero quaternion (the default argument) means no rotation.
+        if (orientation.x == 0f && orientation.y == 0f && orientation.z == 0f && orientation.w == 0f) orientation = Quaternion.identity;
+        foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
+        {
+            c.Box(out Vector3 bc, out Quaternion br, out Vector3 bh);
+            if (BoxesOverlap(center, orientation, halfExtents, bc, br, bh)) return true;
+        }
         if ((layerMask & TerrainBit) == 0 || TerrainHeight == null) return false;
-        // The box touches the ground when the ground under its centre or a corner of its footprint
-        // rises above its lowest point.
-        Vector3 e = AxisExtents(Fix(orientation), halfExtents);
+        // The box touches the ground if the ground under its centre or a footprint corner is above its bottom.
+        Vector3 e = AxisExtents(orientation, halfExtents);
         for (int i = 0; i < 5; i++)
         {
             float x = i == 0 ? 0f : i % 2 == 0 ? e.x : -e.x, z = i == 0 ? 0f : i < 3 ? e.z : -e.z;
@@ -198,21 +168,6 @@ public static class Physics
         }
         return false;
     }
-
-    public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-    {
-        var found = new List<Collider>();
-        foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
-        {
-            c.Box(out Vector3 bc, out Quaternion br, out Vector3 bh);
-            if (BoxesOverlap(center, Fix(orientation), halfExtents, bc, br, bh)) found.Add(c);
-        }
-        return found.ToArray();
-    }
-
-    // An all-zero quaternion (the default argument) means no rotation.
-    private static Quaternion Fix(Quaternion q) => q.x == 0f && q.y == 0f && q.z == 0f && q.w == 0f ? Quaternion.identity : q;
 
     // Triggers are skipped unless the query asks to collide with them.
     private static List<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
@@ -313,8 +268,7 @@ public static class Physics
         }
     }
 
-    // Once a frame: a collider of a body that starts to overlap a trigger sends OnTriggerEnter to
-    // the behaviours on the trigger's object (and OnTriggerExit when it leaves).
+    // Once a frame: a body's collider that starts to overlap a trigger sends it OnTriggerEnter.
     internal static void CheckTriggers()
     {
         Engine.s_colliders.RemoveAll(c => c.destroyed);
@@ -333,21 +287,13 @@ public static class Physics
         }
         HashSet<(Collider, Collider)> before = s_touching;
         s_touching = now;
-        foreach (var pair in now)
+        foreach (var (trigger, other) in now)
         {
-            if (!before.Contains(pair)) Tell(pair.Item1, "OnTriggerEnter", pair.Item2);
-        }
-        foreach (var pair in before)
-        {
-            if (!now.Contains(pair)) Tell(pair.Item1, "OnTriggerExit", pair.Item2);
-        }
-    }
-
-    private static void Tell(Collider trigger, string message, Collider other)
-    {
-        foreach (Component c in trigger.gameObject.comps.ToArray())
-        {
-            if (c is MonoBehaviour b && !b.destroyed && !trigger.destroyed) Engine.Send(b, message, other);
+            if (before.Contains((trigger, other))) continue;
+            foreach (Component c in trigger.gameObject.comps.ToArray())
+            {
+                if (c is MonoBehaviour b && !b.destroyed && !trigger.destroyed) Engine.Send(b, "OnTriggerEnter", other);
+            }
         }
     }
 }

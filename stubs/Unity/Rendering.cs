@@ -13,9 +13,6 @@ public class Shader : Object
     private static readonly Dictionary<string, Shader> s_registry = new Dictionary<string, Shader>();
     private readonly string[] _properties;
 
-    // Starting values a new Material takes (a Color, float, int or Texture by property name).
-    public readonly Dictionary<string, object> Defaults = new Dictionary<string, object>();
-
     public Shader(string name, params string[] propertyNames)
     {
         this.name = name;
@@ -36,16 +33,7 @@ public class Material : Object
     private readonly Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
     private readonly HashSet<string> _keywords = new HashSet<string>();
 
-    public Material(Shader shader)
-    {
-        this.shader = shader;
-        foreach (KeyValuePair<string, object> d in shader?.Defaults ?? new Dictionary<string, object>())
-        {
-            if (d.Value is Color c) _colors[d.Key] = c;
-            else if (d.Value is Texture t) _textures[d.Key] = t;
-            else if (d.Value is float || d.Value is int) _floats[d.Key] = Convert.ToSingle(d.Value);
-        }
-    }
+    public Material(Shader shader) => this.shader = shader;
 
     public Material(Material source)
     {
@@ -102,21 +90,11 @@ public class Texture2D : Texture
 {
     private Color32[] _pixels;
 
-    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false)
-    {
-    }
-
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false)
     {
     }
 
-    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-    {
-        format = textureFormat;
-        Reinitialize(width, height);
-    }
-
-    public TextureFormat format { get; }
+    public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) => Reinitialize(width, height);
 
     public bool Reinitialize(int width, int height)
     {
@@ -169,69 +147,49 @@ public static class ImageConversion
     }
 }
 
+// Nothing is drawn, so a sprite keeps only its texture and the part of it that it shows.
 public class Sprite : Object
 {
     public Texture2D texture { get; private set; }
     public Rect rect { get; private set; }
-    public Vector2 pivot { get; private set; }
-    public float pixelsPerUnit { get; private set; }
 
-    // The pivot comes as a fraction of the rect and is kept in pixels, as the engine reports it.
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite
-    {
-        texture = texture,
-        rect = rect,
-        pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-        pixelsPerUnit = pixelsPerUnit,
-        name = texture != null ? texture.name : ""
-    };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
+        new Sprite { texture = texture, rect = rect, name = texture != null ? texture.name : "" };
 }
 
 public class Mesh : Object
 {
-    private Vector3[] _vertices = new Vector3[0];
-
-    // Setting the vertices also refits the bounds, as in the engine.
-    public Vector3[] vertices
-    {
-        get => _vertices;
-        set
-        {
-            _vertices = value ?? new Vector3[0];
-            RecalculateBounds();
-        }
-    }
-
+    public Vector3[] vertices { get; set; } = new Vector3[0];
     public Vector3[] normals { get; set; } = new Vector3[0];
     public Vector2[] uv { get; set; } = new Vector2[0];
     public Vector4[] tangents { get; set; } = new Vector4[0];
     public int[] triangles { get; set; } = new int[0];
     public Color[] colors { get; set; } = new Color[0];
-    public Color32[] colors32 { get => Array.ConvertAll(colors, c => (Color32)c); set => colors = Array.ConvertAll(value, c => (Color)c); }
-    public int vertexCount => _vertices.Length;
-    public Bounds bounds { get; set; }
+    public Color32[] colors32 { set => colors = Array.ConvertAll(value, c => (Color)c); }
 
-    public void RecalculateBounds()
+    // Stand-in extra: the unit cube, centred on the origin, for the game's and Jötunn's plain objects.
+    internal static Mesh Cube()
     {
-        Vector3 lo = _vertices.Length > 0 ? _vertices[0] : Vector3.zero, hi = lo;
-        foreach (Vector3 v in _vertices)
+        var corners = new Vector3[8];
+        for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) - 0.5f, (i >> 1 & 1) - 0.5f, (i >> 2 & 1) - 0.5f);
+        return new Mesh
         {
-            lo = new Vector3(Math.Min(lo.x, v.x), Math.Min(lo.y, v.y), Math.Min(lo.z, v.z));
-            hi = new Vector3(Math.Max(hi.x, v.x), Math.Max(hi.y, v.y), Math.Max(hi.z, v.z));
-        }
-        bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+            name = "Cube",
+            vertices = corners,
+            triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }
+        };
     }
 
     // A tangent follows the direction in which u grows across the triangles, square to the normal.
     public void RecalculateTangents()
     {
-        int count = _vertices.Length;
+        int count = vertices.Length;
         var tan = new Vector3[count];
         var bitan = new Vector3[count];
         for (int i = 0; uv.Length == count && i + 2 < triangles.Length; i += 3)
         {
             int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-            Vector3 e1 = _vertices[b] - _vertices[a], e2 = _vertices[c] - _vertices[a];
+            Vector3 e1 = vertices[b] - vertices[a], e2 = vertices[c] - vertices[a];
             Vector2 d1 = uv[b] - uv[a], d2 = uv[c] - uv[a];
             float det = d1.x * d2.y - d2.x * d1.y;
             if (Math.Abs(det) < 1e-12f) continue;
@@ -252,12 +210,9 @@ public class Mesh : Object
     }
 }
 
-// The engine hands out a private copy from .mesh; here both names reach the one shared mesh.
 public class MeshFilter : Component
 {
     public Mesh sharedMesh;
-
-    public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
 }
 
 public class Renderer : Component
@@ -268,8 +223,16 @@ public class Renderer : Component
     // Which slots hold this renderer's own copy rather than a shared material.
     private bool[] _owned = new bool[0];
 
-    public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => SetFirst(value, false); }
-    public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => SetAll(value, false); }
+    public Material sharedMaterial
+    {
+        get => _materials.Length > 0 ? _materials[0] : null;
+        set
+        {
+            if (_materials.Length == 0) SetAll(new Material[1], false);
+            _materials[0] = value;
+            _owned[0] = false;
+        }
+    }
 
     // Reading material or materials gives this renderer its own copies, made on the first read.
     public Material material
@@ -279,7 +242,6 @@ public class Renderer : Component
             Own(0);
             return sharedMaterial;
         }
-        set => SetFirst(value, true);
     }
 
     public Material[] materials
@@ -287,16 +249,9 @@ public class Renderer : Component
         get
         {
             for (int i = 0; i < _materials.Length; i++) Own(i);
-            return sharedMaterials;
+            return (Material[])_materials.Clone();
         }
         set => SetAll(value, true);
-    }
-
-    private void SetFirst(Material m, bool owned)
-    {
-        if (_materials.Length == 0) SetAll(new Material[1], owned);
-        _materials[0] = m;
-        _owned[0] = owned;
     }
 
     private void SetAll(Material[] value, bool owned)

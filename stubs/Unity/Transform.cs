@@ -1,11 +1,10 @@
 // Stand-in for the Unity engine: Transform (the hierarchy, local and world position, rotation and
-// scale) and RectTransform.
-using System.Collections;
+// scale).
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Transform m_parent;
     internal readonly List<Transform> children = new List<Transform>();
@@ -14,11 +13,9 @@ public class Transform : Component, IEnumerable
     public Quaternion localRotation { get; set; } = Quaternion.identity;
     public Vector3 localScale { get; set; } = Vector3.one;
 
-    public Transform parent { get => m_parent; set => SetParent(value, true); }
-    public Transform root => m_parent == null ? this : m_parent.root;
+    public Transform parent => m_parent;
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
-    public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
     public Vector3 position
     {
@@ -32,11 +29,7 @@ public class Transform : Component, IEnumerable
         set => localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value;
     }
 
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
+    public Vector3 forward => rotation * Vector3.forward;
 
     // Scales multiply per axis; the skew of turned, unevenly scaled parents is ignored.
     public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
@@ -53,16 +46,11 @@ public class Transform : Component, IEnumerable
         return Vector3.SafeDivide(Quaternion.Inverse(localRotation) * (point - localPosition), localScale);
     }
 
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
     {
         this.position = position;
         this.rotation = rotation;
     }
-
-    public void SetParent(Transform parent) => SetParent(parent, true);
 
     public void SetParent(Transform parent, bool worldPositionStays)
     {
@@ -107,9 +95,4 @@ public class Transform : Component, IEnumerable
         }
         return false;
     }
-}
-
-// The UI's transform; the stand-in lays nothing out, so it adds nothing.
-public class RectTransform : Transform
-{
 }

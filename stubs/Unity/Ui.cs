@@ -10,11 +10,9 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.UI
 {
-    // Only here so that `using UnityEngine.UI;` compiles; it holds what an image would show.
+    // Only here so that `using UnityEngine.UI;` compiles.
     public class Image : MonoBehaviour
     {
-        public Sprite sprite;
-        public Color color = Color.white;
     }
 }
 
@@ -23,7 +21,6 @@ namespace TMPro
     public class TMP_Text : UnityEngine.MonoBehaviour
     {
         public virtual string text { get; set; } = "";
-        public UnityEngine.Color color = UnityEngine.Color.white;
     }
 
     public class TextMeshProUGUI : TMP_Text
