@@ -136,6 +136,11 @@ namespace TownPortal.Tests
             Play("walk 3", "wait 3");
             Vector3 stand = new Vector3(Only(Content.DoorName).GetFloat("stand_x", 0f), 0f, Only(Content.DoorName).GetFloat("stand_z", 0f));
             FaceTo(Only(Content.GateName).GetPosition());
+            TMPro.TMP_Text label = Loaded<TMPro.TMP_Text>(Content.GateName);
+            Assert.Equal("Ragnar", label.text);
+            Assert.True(label.gameObject.activeSelf);
+            Play("config Client.ShowGateNames = false", "wait 0.1");
+            Assert.False(label.gameObject.activeSelf);
             Assert.Contains("Ragnar's return gate (14:5", Play("look"));
             Assert.Contains("MESSAGE: The door closes behind you.", Play("use", "wait 3"));
             Assert.True(new Vector2(Me.transform.position.x - stand.x, Me.transform.position.z - stand.z).magnitude < 1f);
