@@ -21,22 +21,36 @@ namespace TownPortal.Tests
 
         public HostFixture()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "townportal-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            string folder = TempFolder();
             ConfigFile = Path.Combine(folder, "com.townportal.mod.cfg");
             File.WriteAllText(ConfigFile, "[Client]\nOpen = T + LeftAlt\n\n[Server]\nHaldorPrice = 250\n");
+            Host host = null;
+            BootOutput = Capture(() => host = new Host(folder));
+            Host = host;
+        }
+
+        // Runs the action and returns everything it printed.
+        public static string Capture(Action action)
+        {
             TextWriter console = System.Console.Out;
-            StringWriter boot = new StringWriter();
-            System.Console.SetOut(boot);
+            StringWriter output = new StringWriter();
+            System.Console.SetOut(output);
             try
             {
-                Host = new Host(folder);
+                action();
             }
             finally
             {
                 System.Console.SetOut(console);
             }
-            BootOutput = boot.ToString();
+            return output.ToString();
+        }
+
+        public static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "townportal-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
         }
     }
 
@@ -64,21 +78,24 @@ namespace TownPortal.Tests
         // Runs the lines through the example host and returns everything it printed.
         protected string Play(params string[] lines)
         {
-            TextWriter console = System.Console.Out;
-            StringWriter output = new StringWriter();
-            System.Console.SetOut(output);
-            try
+            return HostFixture.Capture(() =>
             {
                 foreach (string line in lines)
                 {
                     World.Host.Run(line);
                 }
-            }
-            finally
-            {
-                System.Console.SetOut(console);
-            }
-            return output.ToString();
+            });
+        }
+
+        protected string Open()
+        {
+            return Play("give TownPortal_Tome", "press LeftAlt+H");
+        }
+
+        // Puts a stone 2 m ahead of the player and claims it.
+        protected string Claim()
+        {
+            return Play("give TownPortal_Tome", "console townportal_spawnstone", "use");
         }
 
         protected void FaceTo(Vector3 point)
@@ -125,7 +142,7 @@ namespace TownPortal.Tests
             Me.m_knownMaterial.Clear();
             Me.m_knownRecipes.Clear();
             Game.instance.GetPlayerProfile().ClearCustomSpawnPoint();
-            foreach (var seman in new[] { Me.GetSEMan() }) seman.m_statusEffects.Clear();
+            Me.GetSEMan().m_statusEffects.Clear();
             Play("goto 0 0", "face 0", "wait 3.5");
         }
 
@@ -148,13 +165,6 @@ namespace TownPortal.Tests
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return output;
-        }
-
-        protected static string TempFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "townportal-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
         }
     }
 }

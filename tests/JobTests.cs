@@ -22,17 +22,6 @@ namespace TownPortal.Tests
         private static T Loaded<T>(string prefab) where T : Component =>
             ZNetScene.instance.m_instances[Only(prefab)].GetComponentInChildren<T>(true);
 
-        private string Open()
-        {
-            return Play("give TownPortal_Tome", "press LeftAlt+H");
-        }
-
-        // Builds a stone 2 m ahead of the player at the starting stones and claims it.
-        private string Claim()
-        {
-            return Play("give TownPortal_Tome", "console townportal_spawnstone", "use");
-        }
-
         [Fact]
         public void J1_LoadBindsEverySettingMovesRetiredValuesAndBuildsContent()
         {
@@ -296,7 +285,7 @@ namespace TownPortal.Tests
         [Fact]
         public void J19_TheOldStandaloneModTurnsTheSpawnPointOff()
         {
-            string output = Start(TempFolder(), "give TownPortal_Tome\nconsole townportal_spawnstone\npress LeftAlt+H", typeof(OldRunicSpawnPoint).Assembly.Location);
+            string output = Start(HostFixture.TempFolder(), "give TownPortal_Tome\nconsole townportal_spawnstone\npress LeftAlt+H", typeof(OldRunicSpawnPoint).Assembly.Location);
             Assert.Contains("The old Runic Spawn Point mod (telrilio.boatspawn", output);
             Assert.Contains("MESSAGE: Remove the old Runic Spawn Point mod. Town Portal now includes it.", output);
             Assert.Contains("CONSOLE: The Runic Spawn Point is not registered.", output);

@@ -47,7 +47,7 @@ namespace TownPortal.Tests
         [Fact]
         public void SavedSettings_AKeyWithCtrlAndAPriceSetAfterTheMoveStay()
         {
-            string folder = TempFolder();
+            string folder = HostFixture.TempFolder();
             string file = Path.Combine(folder, "com.townportal.mod.cfg");
             File.WriteAllText(file, "[Client]\nOpen = T + LeftControl\n\n[Server]\nHaldorPrice = 250\n\n[Internal]\nHaldorPriceMovedTo500 = true\n");
             Start(folder, "");
@@ -172,26 +172,16 @@ namespace TownPortal.Tests
             Assert.DoesNotContain("Forged.", CaptureDeliver(ulf.m_uid, "TownPortal_Deny", forged));
         }
 
-        private string CaptureDeliver(long sender, string method, ZPackage pkg)
+        private static string CaptureDeliver(long sender, string method, ZPackage pkg)
         {
-            TextWriter console = System.Console.Out;
-            StringWriter output = new StringWriter();
-            System.Console.SetOut(output);
-            try
-            {
-                ZRoutedRpc.instance.Deliver(sender, method, pkg);
-            }
-            finally
-            {
-                System.Console.SetOut(console);
-            }
-            return output.ToString();
+            return HostFixture.Capture(() => ZRoutedRpc.instance.Deliver(sender, method, pkg));
         }
 
         [Fact]
         public void Net_TheDoorRefusesClosedDoorsAndForbiddenItems()
         {
-            Play("give TownPortal_Tome", "press LeftAlt+H", "give CopperOre");
+            Open();
+            Play("give CopperOre");
             Assert.Contains("MESSAGE: You can't teleport with some of your items", Play("walk 3"));
             Play("face 180", "walk 3", "wait 2.1");
             ZDO door = Only(Content.DoorName);
@@ -226,7 +216,7 @@ namespace TownPortal.Tests
         [Fact]
         public void MapPin_TheServersListReplacesEveryLocalPin()
         {
-            Play("give TownPortal_Tome", "press LeftAlt+H");
+            Open();
             ZPackage list = new ZPackage();
             list.Write(1);
             list.Write(5L);
@@ -264,7 +254,7 @@ namespace TownPortal.Tests
         [Fact]
         public void SpawnRecord_TheClaimIsSavedWithItsPositionAndSurvivesDeath()
         {
-            Play("give TownPortal_Tome", "console townportal_spawnstone", "use");
+            Claim();
             string storage = "TelriLio_BoatSpawn_" + ZNet.instance.GetWorldUID();
             string[] saved = Me.m_customData[storage].Split('|');
             Assert.Equal(SpawnRecord.CurrentKey, saved[0]);
@@ -304,7 +294,9 @@ namespace TownPortal.Tests
         [Fact]
         public void Respawn_AnUnansweredLookupFallsBackToTheLastKnownPlace()
         {
-            Play("goto 40 0", "give TownPortal_Tome", "console townportal_spawnstone", "use", "goto 60 0");
+            Play("goto 40 0");
+            Claim();
+            Play("goto 60 0");
             Vector3 stone = Only(TotemPrefab.PrefabName).GetPosition();
             string output = null;
             Unanswered("TelriLio_BoatSpawn_Find", () => output = Play("die"));
@@ -316,7 +308,7 @@ namespace TownPortal.Tests
         [Fact]
         public void SpawnPointCommand_OnlyAdminsTouchAnotherPlayersClaim()
         {
-            Play("give TownPortal_Tome", "console townportal_spawnstone", "use");
+            Claim();
             ZPackage Ask()
             {
                 ZPackage ask = new ZPackage();
