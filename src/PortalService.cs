@@ -691,7 +691,6 @@ namespace TownPortal
             List<ZDOID> matches = new List<ZDOID>();
 
             FullScans++;
-
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)
             {
                 ZDO zdo = entry.Value;

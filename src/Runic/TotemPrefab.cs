@@ -31,7 +31,7 @@ namespace TownPortal.Runic
             GameObject stone = PrefabManager.Instance.CreateEmptyPrefab(PrefabName, true);
             stone.layer = LayerMask.NameToLayer("piece");
             stone.GetComponent<ZNetView>().m_persistent = true;
-            // The placeholder cube stands on the ground instead of sinking half into it.
+            // The collider is raised to rest on the ground, so looks and rays meet the stone above it.
             stone.GetComponent<BoxCollider>().center = new Vector3(0f, 0.5f, 0f);
             GameObject spawn = new GameObject("spawnpoint");
             spawn.transform.SetParent(stone.transform, false);
