@@ -163,9 +163,8 @@ namespace TownPortal
             // Only upward faults are corrected; falling or walking away is left to the player.
             if (followedOntoIsland || blastedUpward)
             {
-                player.transform.position = _pos;
+                Place(player, _pos);
                 player.transform.rotation = _rot;
-                if (player.m_body != null) player.m_body.linearVelocity = Vector3.zero;
             }
         }
     }
