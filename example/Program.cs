@@ -200,10 +200,7 @@ namespace TownPortal.Example
 
         public static void Wait(float seconds)
         {
-            for (float t = 0f; t < seconds; t += Frame)
-            {
-                Engine.Step(Frame);
-            }
+            Step(() => false, seconds);
         }
 
         // Steps frames until the condition holds, at most the given game time.

@@ -176,7 +176,6 @@ namespace TownPortal.Tests
             Assert.DoesNotContain("status:", Play("status"));
             ZNetPeer bjorn = ZNet.instance.AddPeer("Bjorn", false);
             Open();
-            string output = Play();
             ZRoutedRpc.instance.Deliver(bjorn.m_uid, "TownPortal_Clear", new ZPackage());
             Assert.Equal(1, Count(Content.DoorName));
             Assert.Contains("Bjorn:TownPortal_Deny", ZRoutedRpc.instance.Sent);

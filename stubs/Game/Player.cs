@@ -516,7 +516,6 @@ public class Player : Humanoid
         {
             m_localPlayer = null;
         }
-        s_players.Remove(this);
         ZNetScene.instance.Destroy(gameObject);
         Game.instance.RequestRespawn(Game.instance.m_respawnDelay, true);
     }
