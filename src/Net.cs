@@ -155,7 +155,7 @@ namespace TownPortal
         {
             if (player == null || player.IsDead()) { Plugin.Log.LogInfo("Town portal: open dropped, no living local player."); return; }
             if (player.InPlaceMode()) { Refuse("Put away your build tool first."); return; }
-            if (player.GetSEMan().HaveStatusEffect("SE_TomeRests".GetStableHashCode()))
+            if (player.GetSEMan().HaveStatusEffect(Content.SeRest.GetStableHashCode()))
             {
                 Refuse("The tome is not ready.");
                 return;
@@ -248,12 +248,12 @@ namespace TownPortal
                 PortalService.Remember(player, "door", door);
                 PortalService.ClearSlot(player, "gate");
                 var seman = player.GetSEMan();
-                seman.RemoveStatusEffect("SE_NowhereLikeHome".GetStableHashCode(), false);
-                seman.RemoveStatusEffect("SE_TomeRests".GetStableHashCode(), false);
+                seman.RemoveStatusEffect(Content.SeHome.GetStableHashCode(), false);
+                seman.RemoveStatusEffect(Content.SeRest.GetStableHashCode(), false);
                 // Both effects are removed and then added again, so their timers start fresh from
                 // this opening.
-                seman.AddStatusEffect("SE_NowhereLikeHome".GetStableHashCode(), false, 0, 0f, -1);
-                seman.AddStatusEffect("SE_TomeRests".GetStableHashCode(), false, 0, 0f, -1);
+                seman.AddStatusEffect(Content.SeHome.GetStableHashCode(), false, 0, 0f, -1);
+                seman.AddStatusEffect(Content.SeRest.GetStableHashCode(), false, 0, 0f, -1);
             }
             Feedback.ShowLocal(message, false);
             Plugin.Log.LogInfo($"Town portal: the door opened ({door}). {message}");
@@ -419,7 +419,7 @@ namespace TownPortal
                 PortalService.ClearSlot(player, "door");
                 PortalService.ClearSlot(player, "gate");
                 // The cooldown is deliberately not touched.
-                player.GetSEMan().RemoveStatusEffect("SE_NowhereLikeHome".GetStableHashCode(), false);
+                player.GetSEMan().RemoveStatusEffect(Content.SeHome.GetStableHashCode(), false);
             }
             Feedback.ShowLocal("The door closes behind you.", false);
         }
@@ -441,8 +441,8 @@ namespace TownPortal
             var seman = player.GetSEMan();
             if (seman != null)
             {
-                seman.RemoveStatusEffect("SE_TomeRests".GetStableHashCode(), false);
-                seman.RemoveStatusEffect("SE_NowhereLikeHome".GetStableHashCode(), false);
+                seman.RemoveStatusEffect(Content.SeRest.GetStableHashCode(), false);
+                seman.RemoveStatusEffect(Content.SeHome.GetStableHashCode(), false);
             }
         }
 

@@ -37,7 +37,7 @@ namespace TownPortal
             ItemDrop.ItemData tome = FindTome(player);
             if (tome == null) return;
 
-            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("TownPortal_Tome") : null;
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Content.TomeName) : null;
             bool changed = false;
             if (prefab != null && tome.m_dropPrefab != prefab)
             {
@@ -82,10 +82,10 @@ namespace TownPortal
                 return true;
             }
 
-            if (item.m_dropPrefab != null && PrefabName(item.m_dropPrefab) == "TownPortal_Tome") return true;
+            if (item.m_dropPrefab != null && PrefabName(item.m_dropPrefab) == Content.TomeName) return true;
 
             ItemDrop.ItemData.SharedData shared = item.m_shared;
-            ItemDrop.ItemData.SharedData registered = RegisteredShared("TownPortal_Tome");
+            ItemDrop.ItemData.SharedData registered = RegisteredShared(Content.TomeName);
             if (shared != null && registered != null && shared == registered) return true;
             if (shared != null && registered != null &&
                 shared.m_icons != null && registered.m_icons != null &&
@@ -117,7 +117,7 @@ namespace TownPortal
                 return true;
             }
 
-            if (item.m_dropPrefab != null && PrefabName(item.m_dropPrefab) == "TownPortal_MysteriousTome") return true;
+            if (item.m_dropPrefab != null && PrefabName(item.m_dropPrefab) == Content.MysteriousName) return true;
 
             string name = item.m_shared != null ? item.m_shared.m_name : null;
             return name == "Mysterious Tome" || name == "TownPortal_MysteriousTome" || name == "$TownPortal_MysteriousTome";
@@ -172,7 +172,7 @@ namespace TownPortal
             // One door, one gate, one home total. Whoever opens another one takes the old one's place — nobody ends up with two sets of portals to keep track of.
             DestroyOwned(req.PlayerId);
 
-            ZDO door = CreateZdo("TownPortal_Door", req.DoorPos, req.DoorRot);
+            ZDO door = CreateZdo(Content.DoorName, req.DoorPos, req.DoorRot);
             if (door == null)
             {
                 deny = "The door failed to open.";
@@ -229,11 +229,11 @@ namespace TownPortal
             if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null) return;
 
             ZDO door = doorId == ZDOID.None ? null : ZDOMan.instance.GetZDO(doorId);
-            if (door == null || door.GetPrefab() != StringExtensionMethods.GetStableHashCode("TownPortal_Door") || Expired(door))
+            if (door == null || door.GetPrefab() != StringExtensionMethods.GetStableHashCode(Content.DoorName) || Expired(door))
             {
                 Plugin.Log.LogInfo("Town portal: refused a trip for peer " + sender + ": door " + doorId + " is closed.");
 
-                if (door != null && door.GetPrefab() == StringExtensionMethods.GetStableHashCode("TownPortal_Door"))
+                if (door != null && door.GetPrefab() == StringExtensionMethods.GetStableHashCode(Content.DoorName))
                 {
                     DestroyId(doorId);
                 }
@@ -266,7 +266,7 @@ namespace TownPortal
             if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null) return;
 
             ZDO gate = gateId == ZDOID.None ? null : ZDOMan.instance.GetZDO(gateId);
-            if (gate == null || gate.GetPrefab() != StringExtensionMethods.GetStableHashCode("TownPortal_ReturnGate") || Expired(gate))
+            if (gate == null || gate.GetPrefab() != StringExtensionMethods.GetStableHashCode(Content.GateName) || Expired(gate))
             {
                 Plugin.Log.LogInfo("Town portal: refused a return for peer " + sender + ": gate " + gateId + " is gone.");
                 Feedback.ToPeer(sender, "The way back is gone.", true);
@@ -285,7 +285,7 @@ namespace TownPortal
             {
                 ZDOID doorId = ReadId(gate, "door");
                 ZDO door = doorId == ZDOID.None ? null : ZDOMan.instance.GetZDO(doorId);
-                if (door == null || door.GetPrefab() != StringExtensionMethods.GetStableHashCode("TownPortal_Door"))
+                if (door == null || door.GetPrefab() != StringExtensionMethods.GetStableHashCode(Content.DoorName))
                 {
                     doorId = DoorForOwner(owner)?.m_uid ?? ZDOID.None;
                 }
@@ -300,8 +300,8 @@ namespace TownPortal
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null) return -1;
 
-            int doorPrefab = StringExtensionMethods.GetStableHashCode("TownPortal_Door");
-            int gatePrefab = StringExtensionMethods.GetStableHashCode("TownPortal_ReturnGate");
+            int doorPrefab = StringExtensionMethods.GetStableHashCode(Content.DoorName);
+            int gatePrefab = StringExtensionMethods.GetStableHashCode(Content.GateName);
             List<ZDOID> matches = new List<ZDOID>();
             FullScans++;
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)
@@ -365,7 +365,7 @@ namespace TownPortal
                 if (!Expired(view.GetZDO())) continue;
 
                 ZDO expired = view.GetZDO();
-                if (expired != null && expired.GetPrefab() == StringExtensionMethods.GetStableHashCode("TownPortal_Door"))
+                if (expired != null && expired.GetPrefab() == StringExtensionMethods.GetStableHashCode(Content.DoorName))
                 {
                     MapPin.BroadcastHide(expired.m_uid);
                 }
@@ -400,8 +400,8 @@ namespace TownPortal
         {
             if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null) return;
 
-            int doorPrefab = StringExtensionMethods.GetStableHashCode("TownPortal_Door");
-            int gatePrefab = StringExtensionMethods.GetStableHashCode("TownPortal_ReturnGate");
+            int doorPrefab = StringExtensionMethods.GetStableHashCode(Content.DoorName);
+            int gatePrefab = StringExtensionMethods.GetStableHashCode(Content.GateName);
 
             Dictionary<long, ZDO> newestDoors = NewestDoors(false);
             HashSet<ZDOID> keptDoors = new HashSet<ZDOID>();
@@ -459,7 +459,7 @@ namespace TownPortal
             Dictionary<long, ZDO> newest = new Dictionary<long, ZDO>();
             if (ZDOMan.instance == null) return newest;
 
-            int prefab = StringExtensionMethods.GetStableHashCode("TownPortal_ReturnGate");
+            int prefab = StringExtensionMethods.GetStableHashCode(Content.GateName);
             FullScans++;
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)
             {
@@ -499,7 +499,7 @@ namespace TownPortal
             if (door == null) return null;
 
             Vector3 dest = ReadVec(door, "dest");
-            ZDO gate = CreateZdo("TownPortal_ReturnGate", dest, Quaternion.identity);
+            ZDO gate = CreateZdo(Content.GateName, dest, Quaternion.identity);
             if (gate == null) return null;
 
             // Take the door so its link fields can be written.
@@ -619,7 +619,7 @@ namespace TownPortal
             Dictionary<long, ZDO> newest = new Dictionary<long, ZDO>();
             if (ZDOMan.instance == null) return newest;
 
-            int doorPrefab = StringExtensionMethods.GetStableHashCode("TownPortal_Door");
+            int doorPrefab = StringExtensionMethods.GetStableHashCode(Content.DoorName);
             FullScans++;
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)
             {
@@ -686,8 +686,8 @@ namespace TownPortal
         {
             if (playerId == 0 || ZDOMan.instance == null) return;
 
-            int doorPrefab = StringExtensionMethods.GetStableHashCode("TownPortal_Door");
-            int gatePrefab = StringExtensionMethods.GetStableHashCode("TownPortal_ReturnGate");
+            int doorPrefab = StringExtensionMethods.GetStableHashCode(Content.DoorName);
+            int gatePrefab = StringExtensionMethods.GetStableHashCode(Content.GateName);
             List<ZDOID> matches = new List<ZDOID>();
 
             FullScans++;
@@ -710,7 +710,7 @@ namespace TownPortal
             if (id == ZDOID.None || (id.UserID == 0 && id.ID == 0) || ZDOMan.instance == null) return;
 
             ZDO zdo = ZDOMan.instance.GetZDO(id);
-            if (zdo != null && zdo.GetPrefab() == StringExtensionMethods.GetStableHashCode("TownPortal_Door"))
+            if (zdo != null && zdo.GetPrefab() == StringExtensionMethods.GetStableHashCode(Content.DoorName))
             {
                 MapPin.BroadcastHide(id);
             }
@@ -742,8 +742,8 @@ namespace TownPortal
         {
             if (ZDOMan.instance == null) return 0;
 
-            int doorPrefab = StringExtensionMethods.GetStableHashCode("TownPortal_Door");
-            int gatePrefab = StringExtensionMethods.GetStableHashCode("TownPortal_ReturnGate");
+            int doorPrefab = StringExtensionMethods.GetStableHashCode(Content.DoorName);
+            int gatePrefab = StringExtensionMethods.GetStableHashCode(Content.GateName);
             int count = 0;
             FullScans++;
             foreach (KeyValuePair<ZDOID, ZDO> entry in ZDOMan.instance.m_objectsByID)

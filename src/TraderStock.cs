@@ -14,7 +14,7 @@ namespace TownPortal
             if (__instance.name.IndexOf("Haldor", System.StringComparison.OrdinalIgnoreCase) < 0
                 && __instance.m_name != "$npc_haldor") { return; }
 
-            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("TownPortal_MysteriousTome") : null;
+            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Content.MysteriousName) : null;
             if (prefab == null) { Plugin.Log.LogWarning("Mysterious Tome was not registered, so Haldor has nothing to sell."); return; }
 
             var drop = prefab.GetComponent<ItemDrop>();
@@ -25,7 +25,7 @@ namespace TownPortal
             {
                 // Matched by prefab object name, the same test the refresh patch uses.
                 if (__instance.m_items[i] != null && __instance.m_items[i].m_prefab != null
-                    && __instance.m_items[i].m_prefab.gameObject.name == "TownPortal_MysteriousTome") { return; }
+                    && __instance.m_items[i].m_prefab.gameObject.name == Content.MysteriousName) { return; }
             }
 
             var trade = new Trader.TradeItem
@@ -62,7 +62,7 @@ namespace TownPortal
             for (var i = 0; i < __instance.m_items.Count; i++)
             {
                 var item = __instance.m_items[i];
-                if (item != null && item.m_prefab != null && item.m_prefab.gameObject.name == "TownPortal_MysteriousTome")
+                if (item != null && item.m_prefab != null && item.m_prefab.gameObject.name == Content.MysteriousName)
                 {
                     // Rewritten on every listing, so config changes reach a trader whose Start has
                     // already run.

@@ -131,7 +131,7 @@ namespace TownPortal.Runic
         private static string TomeSharedName()
         {
             if (ObjectDB.instance == null) return null;
-            GameObject prefab = ObjectDB.instance.GetItemPrefab("TownPortal_Tome");
+            GameObject prefab = ObjectDB.instance.GetItemPrefab(Content.TomeName);
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             return drop != null && drop.m_itemData != null && drop.m_itemData.m_shared != null
                 ? drop.m_itemData.m_shared.m_name

@@ -378,7 +378,7 @@ internal static class SpawnPointCommand
             terminal.AddString("Not in a world.");
             return;
         }
-        GameObject prefab = ZNetScene.instance.GetPrefab("TelriLio_BoatSpawnTotem");
+        GameObject prefab = ZNetScene.instance.GetPrefab(TotemPrefab.PrefabName);
         if (prefab == null)
         {
             terminal.AddString("The Runic Spawn Point is not registered. Is the old Runic Spawn Point mod still installed?");
