@@ -38,15 +38,14 @@ namespace TownPortal
             _built = true;
             PrefabManager.OnVanillaPrefabsAvailable -= Build;
 
-            Sprite restored = Icons.Book(new Color(0.45f, 0.28f, 0.16f), new Color(0.75f, 0.62f, 0.42f));
-            Sprite ruined = Icons.Book(new Color(0.10f, 0.18f, 0.38f), new Color(0.45f, 0.75f, 1f));
+            Sprite brownBook = Icons.Book(new Color(0.45f, 0.28f, 0.16f), new Color(0.75f, 0.62f, 0.42f));
+            Sprite blueBook = Icons.Book(new Color(0.10f, 0.18f, 0.38f), new Color(0.45f, 0.75f, 1f));
             Sprite drawnTome = BookArt.Icon(true);
             Sprite drawnRuin = BookArt.Icon(false);
-            // Drawn art wins when it exists. Otherwise each item falls back to the procedural
-            // book, and the two fallbacks are crossed: the tome gets the blue book and the ruin
-            // the brown one.
-            Sprite tomeIcon = drawnTome != null ? drawnTome : ruined;
-            Sprite ruinIcon = drawnRuin != null ? drawnRuin : restored;
+            // Drawn art wins when it exists. Otherwise each item falls back to a procedural book:
+            // the tome gets the blue book and the ruin the brown one.
+            Sprite tomeIcon = drawnTome != null ? drawnTome : blueBook;
+            Sprite ruinIcon = drawnRuin != null ? drawnRuin : brownBook;
 
             ItemConfig mysteriousCfg = new ItemConfig();
             mysteriousCfg.Name = "Mysterious Tome";
@@ -126,8 +125,7 @@ namespace TownPortal
         }
 
         /// <summary>
-        /// The parameter names are crossed with the arguments Build passes: the home effect shows
-        /// the tome icon and the rest effect shows the ruin icon.
+        /// The home effect shows the tome icon and the rest effect shows the ruin icon.
         /// </summary>
         private static void BuildEffects(Sprite ruined, Sprite restored)
         {
@@ -296,8 +294,8 @@ namespace TownPortal
             // side to traverse.
             GameObject zone = new GameObject("TownPortalTrigger");
             zone.transform.SetParent(door.transform, false);
-            int wall = LayerMask.NameToLayer("character_trigger");
-            zone.layer = wall >= 0 ? wall : 0;
+            int layer = LayerMask.NameToLayer("character_trigger");
+            zone.layer = layer >= 0 ? layer : 0;
             BoxCollider box = zone.AddComponent<BoxCollider>();
             box.isTrigger = true;
             box.size = new Vector3(1.4f, 2.4f, 1.2f);
@@ -465,7 +463,6 @@ namespace TownPortal
         {
             Mesh mesh = new Mesh();
             mesh.name = "TownPortalField";
-            Mesh built = mesh;
             Vector3[] verts = new Vector3[segments * 2];
             Vector3[] normals = new Vector3[verts.Length];
             Vector2[] uvs = new Vector2[verts.Length];
@@ -512,12 +509,12 @@ namespace TownPortal
                 tris[t++] = b2;
                 tris[t++] = a2;
             }
-            built.vertices = verts;
-            built.normals = normals;
-            built.uv = uvs;
-            built.colors = colors;
-            built.triangles = tris;
-            return built;
+            mesh.vertices = verts;
+            mesh.normals = normals;
+            mesh.uv = uvs;
+            mesh.colors = colors;
+            mesh.triangles = tris;
+            return mesh;
         }
     }
 

@@ -11,7 +11,7 @@ namespace TownPortal
         }
 
         // The door's name as its pin reads it, "<name>'s town portal", or null.
-        public static string TownPortal(ZDO door)
+        public static string PinName(ZDO door)
         {
             string name = door != null ? door.GetString("pinName", "") : "";
             return string.IsNullOrEmpty(name) ? null : name;

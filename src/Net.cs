@@ -515,9 +515,9 @@ namespace TownPortal
         private static void OnDeny(long sender, ZPackage pkg)
         {
             if (!FromServer(sender)) return;
-            bool local = pkg.ReadBool();
+            bool denied = pkg.ReadBool();
             string message = pkg.ReadString();
-            Feedback.ShowLocal(message, local);
+            Feedback.ShowLocal(message, denied);
             Plugin.Log.LogInfo("Town portal: server says: " + message);
         }
 

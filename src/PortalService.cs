@@ -136,8 +136,8 @@ namespace TownPortal
         {
             if (prefab == null) return null;
             string name = prefab.name;
-            int hash = name.IndexOf('(');
-            if (hash >= 0) name = name.Substring(0, hash);
+            int paren = name.IndexOf('(');
+            if (paren >= 0) name = name.Substring(0, paren);
             return name.Trim();
         }
 

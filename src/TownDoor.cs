@@ -33,8 +33,8 @@ namespace TownPortal
 
         public string HoverName()
         {
-            // An invalid view and an unnamed gate both fall back to "Town Portal".
-            return (_net != null && _net.IsValid() ? GateNames.TownPortal(_net.GetZDO()) : null) ?? "Town Portal";
+            // An invalid view and an unnamed door both fall back to "Town Portal".
+            return (_net != null && _net.IsValid() ? GateNames.PinName(_net.GetZDO()) : null) ?? "Town Portal";
         }
     }
 }

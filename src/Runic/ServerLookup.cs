@@ -100,10 +100,10 @@ namespace TownPortal.Runic
             // Clients ignore this RPC, so only the server searches the full object table.
             if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
             int req = pkg.ReadInt();
-            long id = pkg.ReadLong();
+            long playerId = pkg.ReadLong();
             string key = pkg.ReadString();
 
-            Result r = Find(id, key);
+            Result r = Find(playerId, key);
             ZPackage reply = new ZPackage();
             // The field order here must match the read order in RPC_Found exactly.
             reply.Write(req);
@@ -145,10 +145,10 @@ namespace TownPortal.Runic
 
         internal static Result Describe(Dictionary<ZDOID, ZDO> all, ZDO hit)
         {
-            var none = new Result();
-            if (hit == null) return none;
-            none.Found = true;
-            none.Id = hit.m_uid;
+            var result = new Result();
+            if (hit == null) return result;
+            result.Found = true;
+            result.Id = hit.m_uid;
             var pos = hit.GetPosition();
             var rot = hit.GetRotation();
             // A non-zero MBParentId means the totem is attached to a vehicle; its stored world
@@ -169,13 +169,13 @@ namespace TownPortal.Runic
                     // with local (2,1,0) gives about (100,1,48).
                     pos = vessel.GetPosition() + vr * local;
                     rot = vr * lr;
-                    none.OnVehicle = true;
+                    result.OnVehicle = true;
                 }
             }
             // The spawn offset is applied in the totem's final rotation, so it turns with the
             // boat.
-            none.Position = pos + rot * SpawnTotem.LocalSpawnOffset;
-            return none;
+            result.Position = pos + rot * SpawnTotem.LocalSpawnOffset;
+            return result;
         }
 
         private static bool IsTotem(ZDO zdo, int prefab, long playerId, string key)

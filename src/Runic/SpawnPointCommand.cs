@@ -235,32 +235,32 @@ internal static class SpawnPointCommand
         string shownName;
         var playerId = PlayerIdByName(name, out shownName);
         var all = ZDOMan.instance.m_objectsByID;
-        var mine = Stones(all, playerId, name);
-        if (shownName == null && mine.Count > 0)
+        var stones = Stones(all, playerId, name);
+        if (shownName == null && stones.Count > 0)
         {
-            shownName = mine[0].GetString(ZDOVars.s_ownerName, name);
+            shownName = stones[0].GetString(ZDOVars.s_ownerName, name);
         }
         shownName = shownName ?? name;
-        if (mine.Count == 0)
+        if (stones.Count == 0)
         {
             return shownName + " has no Runic Spawn Point stones in this world.";
         }
         if (clear)
         {
             var keys = new List<string>();
-            foreach (var z in mine)
+            foreach (var z in stones)
             {
                 var k = z.GetString(SpawnTotem.KeyHash, "");
                 if (!string.IsNullOrEmpty(k)) keys.Add(k);
             }
-            var released = Release(mine);
+            var released = Release(stones);
             NotifyCleared(keys);
             Log(sender, "cleared the spawn point of " + shownName + " (" + released + " stones)");
             return "Released " + released + " stone(s) owned by " + shownName + ". If they are online, their claim is cleared now; otherwise it clears the next time they die or open a town portal.";
         }
         var text = new StringBuilder();
-        text.Append(shownName).Append(" owns ").Append(mine.Count).Append(" stone(s). Their current claim is one of these:");
-        foreach (var z in mine)
+        text.Append(shownName).Append(" owns ").Append(stones.Count).Append(" stone(s). Their current claim is one of these:");
+        foreach (var z in stones)
         {
             text.Append('\n').Append("  ").Append(Line(all, z));
         }
