@@ -101,7 +101,7 @@ namespace TownPortal
 
             var data = Resource("TownPortal.BookArt.mesh.bin");
             // Header is the four bytes "TMB1" followed by two Int32 counts, 12 bytes in all.
-            if (data == null || data.Length < 12 || data[0] != (byte)'T' || data[1] != (byte)'M' || data[2] != (byte)'B' || data[3] != (byte)'1')
+            if (data == null || data.Length < 12 || data[0] != 'T' || data[1] != 'M' || data[2] != 'B' || data[3] != '1')
             {
                 Plugin.Log.LogError("The leather tome mesh is missing from the plugin.");
                 return null;

@@ -305,9 +305,8 @@ namespace TownPortal.Runic
         // resnap.
         private static IEnumerator LateTeleport(Player player)
         {
-            ServerLookup.Result answer;
+            ServerLookup.Result answer = default;
             var answered = false;
-            answer = default;
             var me = player.GetPlayerID();
             // This request is not stored in _request, so Reset cannot cancel it; only
             // LookupTimeout bounds the wait.
@@ -362,8 +361,8 @@ namespace TownPortal.Runic
             // Checked again because either object can be destroyed during the settle wait.
             if (player == null || live == null) yield break;
             player.transform.position = SafePoint(live);
-            var rb2 = player.GetComponent<Rigidbody>();
-            if (rb2 != null) rb2.linearVelocity = Vector3.zero;
+            var rb = player.GetComponent<Rigidbody>();
+            if (rb != null) rb.linearVelocity = Vector3.zero;
             SpawnRecord.UpdatePosition(live.RawSpawnPoint);
             Plugin.Instance.StartCoroutine(Resnap(player));
         }

@@ -63,7 +63,7 @@ public class SpawnTotem : MonoBehaviour, Hoverable, Interactable
         bool want = IsValid && transform.parent == null && Plugin.RunicSpawnPointIsBase != null && Plugin.RunicSpawnPointIsBase.Value;
 
         // The config value may be out of range.
-        float r = Plugin.RunicSpawnPointBaseRadius != null ? (float)Plugin.RunicSpawnPointBaseRadius.Value : 10f;
+        float r = Plugin.RunicSpawnPointBaseRadius != null ? Plugin.RunicSpawnPointBaseRadius.Value : 10f;
         r = Mathf.Clamp(r, 1f, 100f);
 
         if (!want)
@@ -88,8 +88,8 @@ public class SpawnTotem : MonoBehaviour, Hoverable, Interactable
         var col = child.AddComponent<SphereCollider>();
         col.isTrigger = true;
         col.radius = r;
-        var area2 = child.AddComponent<EffectArea>();
-        area2.m_type = EffectArea.Type.PlayerBase;
+        var effectArea = child.AddComponent<EffectArea>();
+        effectArea.m_type = EffectArea.Type.PlayerBase;
         child.SetActive(true);
 
         _baseArea = child;
