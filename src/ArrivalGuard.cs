@@ -69,7 +69,7 @@ namespace TownPortal
             // Never move a character that is teleporting.
             if (player.IsTeleporting()) return;
 
-            if (!RunicApi.TryGetLoadedTotem(_totemKey, out var shrine, out bool restored))
+            if (!RunicApi.TryGetLoadedTotem(_totemKey, out var totem, out bool attached))
             {
                 // Resetting here restarts the settle delay whenever the totem unloads again before
                 // the snap.
@@ -78,13 +78,13 @@ namespace TownPortal
             }
 
             if (_totemSeen < 0f) _totemSeen = Time.time;
-            float shrineAge = Time.time - _totemSeen;
+            float totemAge = Time.time - _totemSeen;
 
             if (!_snapped)
             {
-                // Give the totem a beat to come online (shorter when it was restored), then
+                // Give the totem a beat to come online (shorter when it rides a vehicle), then
                 // put the character on the deck point.
-                if (shrineAge < (restored ? 0.5f : 1.5f)) return;
+                if (totemAge < (attached ? 0.5f : 1.5f)) return;
 
                 if (RunicApi.TryGetDeckPoint(_totemKey, out var deck))
                     Place(player, deck);
@@ -101,7 +101,7 @@ namespace TownPortal
             if (Time.time > _resnapUntil || _resnaps >= 3) { Destroy(this); return; }
 
             var p = player.transform.position;
-            var d = shrine.position;
+            var d = totem.position;
 
             // Horizontally we must still be near the totem; otherwise leave the player alone.
             float r2 = new Vector2(p.x - d.x, p.z - d.z).sqrMagnitude;
